@@ -106,6 +106,10 @@ namespace Seltaro
             }
             return text;
         }
+        public static string F(string format, params object[] args)
+        {
+            return string.Format(Translate(format), args);
+        }
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         static extern int LCMapStringEx(string locale, uint flags, string source, int length, StringBuilder output, int capacity, IntPtr version, IntPtr reserved, IntPtr sort);
 

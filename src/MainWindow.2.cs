@@ -49,48 +49,6 @@ namespace Seltaro
             endpoint.Text = value;
             RefreshDiscovery();
         }
-        async Task Connect()
-        {
-            var e = Remote.SplitEndpoint(endpoint.Text, settings.Port);
-            var item = await Work("连接电视", async token =>
-            {
-                var tv = new TvDevice(e.Address + ":" + e.Port, token);
-                await tv.Connect();
-                string id = await tv.Shell("getprop ro.product.device");
-                // If the device property comes back empty, the name falls back to the TV's own
-                // device string.
-                if (id.Length == 0) id = tv.Device;
-                return new Device { Name = id, Address = e.Address + ":" + e.Port, LastSeen = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss") };
-            }, false, true);
-            // A null result leaves the saved devices and status unchanged.
-            if (item == null) return;
-            connected = item.Address; settings.Add(item); settings.Save(); endpoint.Text = item.Address; RefreshDevices(); UpdateStatus(); status.ForeColor = Color.FromArgb(134, 239, 172);
-        }
-        async Task Disconnect()
-        {
-            // Swapping the field to null takes ownership, so the same cast is disposed only once
-            // even if another handler runs at the same time.
-            var old = Interlocked.Exchange(ref cast, null);
-            if (old != null) old.Dispose();
-            if (mainRemote != null) mainRemote.Stop();
-            if (screenWindow != null) screenWindow.RequestStop();
-            if (connected.Length > 0) await Work("断开", token => TvDevice.Drop(connected), false);
-            connected = ""; UpdateStatus(); status.ForeColor = Color.FromArgb(148, 163, 184);
-        }
-        async void Tick(object sender, EventArgs args)
-        {
-            if (!IsHandleCreated || IsDisposed) return;
-            // Stopping is marshalled to the UI thread because the remote pad and screen window are
-            // UI objects.
-            await BeginInvokeActionAsync(() =>
-            {
-                var old = Interlocked.Exchange(ref cast, null);
-                if (old != null) old.Dispose();
-                if (mainRemote != null) mainRemote.Stop();
-                if (screenWindow != null) screenWindow.RequestStop();
-                return Task.FromResult(0);
-            });
-        }
         void SessionChanged(object s, Microsoft.Win32.SessionSwitchEventArgs e)
         {
             // Locking the session stops casting and the remote, in line with the note that capture
@@ -103,28 +61,6 @@ namespace Seltaro
             // Suspend is handled the same way as a session lock.
             if (e.Mode == Microsoft.Win32.PowerModes.Suspend && IsHandleCreated)
                 BeginInvoke(new Action(() => { if (cast != null) cast.Dispose(); if (mainRemote != null) mainRemote.Stop(); if (screenWindow != null) screenWindow.RequestStop(); }));
-        }
-        async void CloseWindow(object s, FormClosingEventArgs e)
-        {
-            // A prompt appears only when closing would interrupt something: a running task, an
-            // active cast, or a connection that is not kept. Otherwise the window closes directly.
-            if (closing || busy || cast != null || (connected.Length > 0 && !settings.KeepConnected))
-            {
-                string action = cast != null ? Localizer.Translate("客户端关闭会停止电视投屏。请现在退出，还是取消后先停止投屏？") : Localizer.Translate("退出客户端？");
-                bool release = connected.Length > 0 && !settings.KeepConnected;
-                string message = cast != null || release ? Localizer.F(action + "{0}退出客户端会释放当前连接。", Environment.NewLine) : Localizer.Translate("退出客户端？");
-                if (MessageBox.Show(message, Localizer.Translate("退出"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) { e.Cancel = true; return; }
-                // The close is cancelled so the asynchronous release can finish first. The closing
-                // flag blocks remote commands meanwhile, and Close() runs again once the work is
-                // done.
-                closing = true; e.Cancel = true;
-                // Casting is stopped before the connection is dropped.
-                if (cast != null) { cast.Dispose(); cast = null; }
-                await Work("退出", async token => { if (release) await TvDevice.Drop(connected); return true; }, false);
-                if (release) connected = "";
-                closing = false;
-                Close();
-            }
         }
         public void Snapshot()
         {
@@ -181,12 +117,7 @@ namespace Seltaro
             Note(p, "配对端口与连接端口不同。先输入电视显示的配对地址与六位码，配对成功后使用顶部的连接端口连接。", false);
             var pairRow = Row(p); pairing.Width = 275; pairRow.Controls.Add(pairing);
             pairCode.Width = 110; pairCode.MaxLength = 6; pairCode.UseSystemPasswordChar = true; pairRow.Controls.Add(pairCode);
-            Button(pairRow, "六位码配对", () => Work("六位码配对", async () =>
-            {
-                // A default port of 0 means no pairing port was entered.
-                var item = Remote.SplitEndpoint(pairing.Text, 0); if (item.Port == 0) throw new IOException("请填写配对端口");
-                await TvDevice.Pair(item.Address + ":" + item.Port, pairCode.Text, CancellationToken.None); pairCode.Clear();
-            }, false, true));
+            Button(pairRow, "六位码配对", () => Work("六位码配对", Pair, false, true));
             Note(p, "设备信息与控制", true);
             var tools = Row(p);
             Button(tools, "刷新信息", () => Work("刷新信息", async () =>
@@ -197,15 +128,12 @@ namespace Seltaro
                 string battery = await Shell("dumpsys battery");
                 deviceInfo.Text = Localizer.F("设备 {0} {1}{3}Android {2}{3}API {8}{3}ABI {9}{3}{4}{3}IP {5}{3}已启用输入法：{7}{3}{6}",
                     brand, model, android, Environment.NewLine, size,
-                    TvDevice.AddressOf(connected), LauncherApp.BatteryText(battery), await Remote.Ime(Shell),
+                    TvDevice.AddressOf(connected), LauncherApp.BatteryText(battery), await TvRemote.Ime(Shell),
                     sdk, abi);
             }, true, true));
-            Button(tools, "休眠", () => Work("休眠", async () => { await RemoteCommand(223, CancellationToken.None); }, true, true));
-            Button(tools, "在线唤醒", () => Work("在线唤醒", async () =>
-            {
-                await RemoteCommand(224, CancellationToken.None);
-            }, true, true));
-            Button(tools, "重启", () => Work("重启", async () => { await RemoteCommand(26, CancellationToken.None); }, true, true));
+            Button(tools, "休眠", () => Work("休眠", Sleep, true, true));
+            Button(tools, "在线唤醒", () => Work("在线唤醒", Wake, true, true));
+            Button(tools, "重启", () => Work("重启", PowerReboot, true, true));
             deviceInfo.Multiline = true; deviceInfo.ReadOnly = true; deviceInfo.Size = new Size(790, 135); deviceInfo.ScrollBars = ScrollBars.Vertical; p.Controls.Add(deviceInfo);
         }
         string Choose(string title, string[] items)
@@ -225,17 +153,17 @@ namespace Seltaro
             Note(p, "应用", true);
             Note(p, "管理当前电视用户的第三方应用。拖入 APK 即可安装；系统应用不在管理范围。", false);
             var buttons = Row(p);
-            Button(buttons, "安装 APK", PickInstall);
+            Button(buttons, "安装 APK", InstallApk);
             Button(buttons, "刷新应用", () => Work("刷新应用", LoadApps, true, true));
             filter.Width = 780; filter.TextChanged += (s,e)=>FilterApps(); p.Controls.Add(filter);
             apps.Size = new Size(795, 295); apps.View = View.Details; apps.FullRowSelect = true; apps.MultiSelect = false;
             apps.Columns.Add(Localizer.Translate("应用名称"), 230); apps.Columns.Add(Localizer.Translate("包名"), 315); apps.Columns.Add(Localizer.Translate("版本"), 110); apps.Columns.Add(Localizer.Translate("状态"), 90);
             appIcons.ImageSize = new Size(40, 40); appIcons.ColorDepth = ColorDepth.Depth32Bit; apps.SmallImageList = appIcons; p.Controls.Add(apps);
             var control = Row(p);
-            Button(control, "启动", () => Work("启动", async () => { await Shell("monkey -p " + Arg(SelectedApp().Package) + " -c android.intent.category.LAUNCHER 1"); }, true, true));
-            Button(control, "停用", () => ChangeApp("disable-user"));
-            Button(control, "恢复", () => ChangeApp("enable"));
-            Button(control, "卸载", () => ChangeApp("uninstall"));
+            Button(control, "启动", () => Work("启动", Launch, true, true));
+            Button(control, "停用", () => Work("停用", () => ChangeApp("disable-user"), true, true));
+            Button(control, "恢复", () => Work("恢复", () => ChangeApp("enable"), true, true));
+            Button(control, "卸载", () => Work("卸载", () => ChangeApp("uninstall"), true, true));
         }
         async Task LoadApps()
         {
@@ -313,13 +241,6 @@ namespace Seltaro
             { var row = new ListViewItem(new[] { item.Name, item.Package, item.Version, Localizer.Translate(item.Enabled ? "已启用" : "已停用") }) { Tag = item, ImageKey = item.Package }; apps.Items.Add(row); }
         }
         AppItem SelectedApp() { if (apps.SelectedItems.Count != 1) throw new IOException("请选择一个应用"); return (AppItem)apps.SelectedItems[0].Tag; }
-        Task ChangeApp(string op)
-        {
-            return Work(op == "enable" ? "恢复" : op == "uninstall" ? "卸载" : "停用", async () =>
-            {
-                await Shell("pm " + op + " --user 0 " + Arg(SelectedApp().Package));
-            }, true, true);
-        }
         void BuildFiles(FlowLayoutPanel p)
         {
             Note(p, "文件", true);
@@ -327,71 +248,14 @@ namespace Seltaro
             remote.Text = currentDirectory; remote.Width = 780; p.Controls.Add(remote);
             var row = Row(p);
             Button(row, "打开目录", () => Work("打开目录", ListFiles, true, true));
-            // Example: "a/b/" trims to "a/b", its parent is "a", and the result is "a/". For "a/"
-            // the parent is empty, which gives "/", and that is reset to "" to mean the storage
-            // root.
-            Button(row, "上一级", () => Work("上一级", async () => { currentDirectory = Path.GetDirectoryName(currentDirectory.TrimEnd('/')).Replace('\\', '/') + "/"; if (currentDirectory == "/") currentDirectory = ""; await ListFiles(); }, true, true));
+            Button(row, "上一级", () => Work("上一级", GoUp, true, true));
             Button(row, "上传文件", () => Work("上传文件", async () =>
             {
                 using (var d = new OpenFileDialog { Multiselect = true }) { if (d.ShowDialog() == DialogResult.OK) await Upload(d.FileNames); }
             }, true, true));
             Button(row, "下载文件", () => Work("下载文件", Download, true, true));
             files.Size = new Size(795, 320); files.View = View.Details; files.Columns.Add(Localizer.Translate("名称"), 610); files.Columns.Add(Localizer.Translate("类型"), 130); files.FullRowSelect = true; files.MultiSelect = false; p.Controls.Add(files);
-            files.DoubleClick += async (s, e) =>
-            {
-                // The back entry is matched by its translated display text, while folders are
-                // matched by the untranslated tag value.
-                if (files.SelectedItems.Count != 1) return; var item = files.SelectedItems[0]; if (item.Text == Localizer.Translate("返回上级") + "/") { currentDirectory = Path.GetDirectoryName(currentDirectory.TrimEnd('/')).Replace('\\', '/') + "/"; if (currentDirectory == "/") currentDirectory = ""; await Work("刷新", ListFiles, true); }
-                else if ((item.Tag as string) == "目录") await Work("打开目录", async t => { currentDirectory += item.Text.TrimEnd('/') + "/"; await ListFiles(); return true; }, true);
-            };
-        }
-        async Task ListFiles()
-        {
-            // If plain ls fails, its errors are discarded and toybox ls is tried on the same path.
-            var text = await Shell("ls -la " + Arg(TvDevice.Mount + currentDirectory) + " 2>/dev/null || toybox ls -la " + Arg(TvDevice.Mount + currentDirectory));
-            // The back entry is added only below the root, where currentDirectory is not empty.
-            files.Items.Clear(); if (currentDirectory.TrimEnd('/').Length > 0) files.Items.Add(new ListViewItem(new[] { Localizer.Translate("返回上级") + "/", "目录" }));
-            foreach (var line in text.Split('\n'))
-            {
-                // A line is kept only if it starts with d, l or -, and the name is the text after
-                // a whitespace-colon-whitespace separator. Links are listed as files.
-                var m = Regex.Match(line, @"^([dl-]).+\s:\s(.+)$"); if (!m.Success) continue;
-                // The tag holds the untranslated "目录" or "文件", so type checks elsewhere work in
-                // any display language.
-                var name = m.Groups[2].Value.Trim(); if (name == "." || name == "..") continue; var r = new ListViewItem(new[] { name + (m.Groups[1].Value == "d" ? "/" : ""), m.Groups[1].Value == "d" ? Localizer.Translate("目录") : Localizer.Translate("文件") }) { Tag = m.Groups[1].Value == "d" ? "目录" : "文件" }; files.Items.Add(r);
-            }
-            remote.Text = currentDirectory.Length == 0 ? "/" : TvDevice.Mount + currentDirectory.TrimEnd('/');
-        }
-        async Task Upload(string[] paths)
-        {
-            await Work("上传文件", async token =>
-            {
-                // The 1 GiB limit covers all selected files together, and empty files are
-                // rejected. Files pushed before the limit is hit stay on the TV.
-                const long limit = 1024 * 1024 * 1024; long total = 0; int sent = 0;
-                foreach (var local in paths)
-                {
-                    var info = new FileInfo(local);
-                    if (!info.Exists) throw new IOException("文件不存在：" + local);
-                    if (info.Length <= 0 || total + info.Length > limit) throw new IOException("上传总量必须在 1 GiB 以内");
-                    total += info.Length; await TvDevice.Push(connected, local, currentDirectory + info.Name, token); sent++;
-                }
-                await ListFiles();
-                return sent;
-            });
-        }
-        async Task Download()
-        {
-            if (files.SelectedItems.Count != 1 || (files.SelectedItems[0].Tag as string) != "文件") throw new IOException("请只选择一个文件");
-            string name = files.SelectedItems[0].Text.TrimEnd('/'), folder = settings.SaveFolder;
-            string path = Path.Combine(folder, name);
-            // The root ends with a separator, so "C:\Save" does not match a sibling such as
-            // "C:\SaveX". An empty save folder resolves to the current directory.
-            string root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            // Names whose full path leaves the save folder, for example through "..", are refused
-            // before anything is pulled.
-            if (!Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new IOException("文件名无效：" + name);
-            await Work("下载文件", async token => { await TvDevice.Pull(connected, currentDirectory + name, path, token); return path; });
+            files.DoubleClick += OpenSel;
         }
         void BuildSettings(FlowLayoutPanel p)
         {
@@ -436,7 +300,7 @@ namespace Seltaro
         {
             Note(p, "网络测速", true);
             Note(p, "测试本机互联网下载、上传和 HTTPS 响应，使用 Cloudflare 节点，约消耗 40 MiB 流量，不上传个人文件。结果不代表电视网速。", false);
-            Button(p, "开始测速", () => Work("网络测速", RunSpeed, false, true));
+            Button(p, "开始测速", () => Work("网络测速", SpeedTest, false, true));
             speedResult.AutoSize = true; speedResult.MaximumSize = new Size(760, 0); speedResult.Text = Localizer.Translate("尚未测速"); p.Controls.Add(speedResult);
         }
     }

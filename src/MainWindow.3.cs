@@ -10,15 +10,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace Seltaro {
  partial class MainWindow : Form {
-  async Task RunSpeed() {
-   await Work("测试电视网速", () => Task.Run(() => {
-    ScreenRecorder.DownloadTest(progress: rate => BeginInvoke(new Action(() => speedResult.Text = Localizer.Translate("下载") + " · " + rate.ToString("F1") + " Mbps"))); return Task.FromResult(0);
-   }), true, false);
-   await Work("测试电视网速", () => active.Shell("memory download=8388608 upload=8388608 write=8388608 read=8388608", operation.Token, 45000).ContinueWith(_=>0), true, false);
-   // Runs the speed test twice and appends each result to the same label.
-   for(int i=0;i<2;i++) { var d=await ScreenRecorder.SpeedTestAsync(active, operation.Token);
-    BeginInvoke(new Action(()=>speedResult.Text+=" · "+Localizer.Translate(d.Key)+" "+d.Value.ToString("F1")+" Mbps")); }
-  }
   void BuildTools(FlowLayoutPanel p) {
    Note(p,"电脑投屏",true); Note(p,"把电脑屏幕或所选窗口实时显示到电视。首次使用会安装奈特投屏接收端。");
    sources.Width=780; sources.DropDownStyle=ComboBoxStyle.DropDownList; p.Controls.Add(sources);
@@ -34,7 +25,7 @@ namespace Seltaro {
    row=Row(p); quality.DropDownStyle=ComboBoxStyle.DropDownList; quality.Items.AddRange(new object[]{"1280","1920","720"}); quality.SelectedIndex=0; quality.Width=100; row.Controls.Add(quality);
    mirrorAudio.Text=Localizer.Translate("包含电视声音"); mirrorAudio.Checked=true; mirrorAudio.AutoSize=true; row.Controls.Add(mirrorAudio);
    row=Row(p)
- ; Button(row,"电视截图",()=>Work("电视截图",Screenshot,true,true)); Button(row,"打开电视镜像",()=>Work("打开电视镜像",()=>StartMirror(null),true,true)); Button(row,"镜像并录屏",()=>Work("镜像并录屏",async()=>await StartMirror(settings.SaveDir+"\\seltaro-mirror-audio-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".mp4"),true,true));
+ ; Button(row,"电视截图",()=>Work("电视截图",Screenshot,true,true)); Button(row,"打开电视镜像",()=>Work("打开电视镜像",()=>StartMirror(null),true,true)); Button(row,"镜像并录屏",()=>Work("镜像并录屏",async()=>await StartMirror(Path.Combine(settings.SaveFolder,"seltaro-mirror-audio-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".mp4")),true,true));
    Note(p,"镜像和录屏每次最多 3 分钟。点击右下角结束投屏，或关闭镜像窗口结束。文件写入完成后会提示保存位置。");
   }
   void RefreshSources() {
@@ -75,12 +66,14 @@ namespace Seltaro {
     // The TV file name gets the first 10 hex characters of a new GUID, so sending the same file
     // twice does not collide.
     string remote="/sdcard/Android/data/com.seltaro.tvcast/files/"+Path.GetFileNameWithoutExtension(file)+"-"+Guid.NewGuid().ToString("N").Substring(0, 10)+Path.GetExtension(file);
-    var result=await Upload.Checked(active,file,remote,checkPlayback:false,checkPayload:false,progress:ProgressLine,cancel:operation.Token);
+    await active.EnsureReceiver();
+    var result=await Seltaro.Upload.Checked(active,file,remote,checkPlayback:false,checkPayload:false,progress:ProgressLine,cancel:operation.Token);
     string order=new JavaScriptSerializer().Serialize(new Dictionary<string,object> {{"id",result.Id},{"size",result.Size},{"mib",result.Mib},{"sha256",result.Sha256}});
     // The JSON order record is written through a quoted heredoc, so the shell does not expand
     // anything inside it.
     await active.Shell("mkdir -p /sdcard/Android/data/com.seltaro.tvcast/files && cat > "+Core.Shell(MediaFile(result.Id))+"<<'NATNTEOF'\n"+order+"\nNATNTEOF");
-    Status(await LaunchMedia(result.Id,"play",Path.GetExtension(file).ToLowerInvariant()==".jpg"||Path.GetExtension(file).ToLowerInvariant()==".jpeg"?"image/jpeg":Path.GetExtension(file).ToLowerInvariant()==".png"?"image/png":"video/mp4"));
+    var launched=await LaunchMedia(result.Id,"play",Path.GetExtension(file).ToLowerInvariant()==".jpg"||Path.GetExtension(file).ToLowerInvariant()==".jpeg"?"image/jpeg":Path.GetExtension(file).ToLowerInvariant()==".png"?"image/png":"video/mp4");
+    settings.PendingMedia=result.Id; settings.PendingEndpoint=connected; settings.Save(); Status(launched);
    }
   }
   Task<string> LaunchMedia(string id,string command,string mime) {
@@ -96,7 +89,7 @@ namespace Seltaro {
    }
    Status(Localizer.Translate("电视接收页已结束"));
   }
-  async Task Screenshot() { ProgressLine(Localizer.Translate("正在截取电视画面")); var img=await BitmapUdpEndpoint.TenMinuteCapture(active,operation.Token); img.Save(settings.SaveDir+"\\seltaro-cast-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".png"); Status(Localizer.Translate("截图已保存到")+" "+settings.SaveDir); }
+  async Task Screenshot() { ProgressLine(Localizer.Translate("正在截取电视画面")); var img=await BitmapUdpEndpoint.TenMinuteCapture(active,operation.Token); Directory.CreateDirectory(settings.SaveFolder); img.Save(Path.Combine(settings.SaveFolder,"seltaro-cast-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".png")); Status(Localizer.Translate("截图已保存到")+" "+settings.SaveFolder); }
   async Task StartMirror(string file) {
    // A plain mirror is also refused while the mirror window is running. A recording (file set)
    // skips that window check.

@@ -15,9 +15,9 @@ namespace Seltaro {
   /// </summary>
   async Task SearchLan(){lanResults.Clear();discovered.Items.Clear();var results=lanResults;var ranges=LanRange.Current();var ownAddresses=ranges.Select(x=>x.Local).ToList();var addresses=ranges.SelectMany(x=>x.Hosts()).Where(value=>!ownAddresses.Contains(value)).Distinct().ToList();int port=(int)discoveryPort.Value;discoveryState.Text=Localizer.Translate("正在搜索同一局域网")+" · "+addresses.Count+" IP · "+port;bool hasLimitedRange=ranges.Any(x=>x.Limited);if(hasLimitedRange)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("大网段仅扫描本机所在 /24");
 // accepting is cleared once the search ends or is cancelled, so late Progress callbacks queued on
-// the UI thread add nothing afterwards. TryAdd keyed by address drops duplicates found by both
-// mDNS and the port scan.
-var interfaces=NetworkInterface.GetAllNetworkInterfaces().Where(item=>item.OperationalStatus==OperationalStatus.Up);var gateways=new HashSet<string>(interfaces.SelectMany(item=>item.GetIPProperties().GatewayAddresses).Select(item=>item.Address.ToString()));bool accepting=true;Action<DiscoveryItem>onFound=item=>{if(!accepting)return;lock(results){if(results.TryAdd(item.Address,item))discovered.Invoke(new Action(()=>discovered.Items.Add(FormatDevice(item))));}};var found=new Progress<DiscoveryItem>(onFound);var count=new Progress<Tuple<int,int>>(value=>terminalProgress.Invalidate());
+// the UI thread add nothing afterwards. Each find is merged into its host's LanDevice, so a host
+// found by both mDNS and the port scan is listed once.
+var interfaces=NetworkInterface.GetAllNetworkInterfaces().Where(item=>item.OperationalStatus==OperationalStatus.Up);var gateways=new HashSet<string>(interfaces.SelectMany(item=>item.GetIPProperties().GatewayAddresses).Select(item=>item.Address.ToString()));bool accepting=true;Action<DiscoveryItem>onFound=item=>{if(!accepting)return;lock(results){var host=LanDevice.HostOf(item.Address);LanDevice device;if(!results.TryGetValue(host,out device))results[host]=device=new LanDevice{Host=host,Gateway=gateways.Contains(host)};device.Merge(item);}RefreshDiscovery();};var found=new Progress<DiscoveryItem>(onFound);var count=new Progress<Tuple<int,int>>(value=>{progress.Style=ProgressBarStyle.Blocks;progress.Maximum=Math.Max(1,value.Item2);progress.Value=Math.Min(value.Item1,progress.Maximum);});
  // Task.Yield lets Progress reports already posted to the UI thread run before the final count is
  // written.
  var mdnsTask=SearchMdns(operation.Token,onFound);var scanTask=Discovery.ScanServices(addresses,port,operation.Token,item=>((IProgress<DiscoveryItem>)found).Report(item),(done,total)=>((IProgress<Tuple<int,int>>)count).Report(Tuple.Create(done,total)),null);try{await Task.WhenAll(mdnsTask,scanTask);await Task.Yield();}
@@ -44,13 +44,13 @@ accepting=false;discoveryState.Text=Localizer.Translate("搜索完成")+" · "+L
         status.MaximumSize=new Size(Math.Max(100,head.ClientSize.Width-head.Padding.Horizontal-12),0);
       };
     nav.Resize+=(s,e)=>{foreach(Button button in navigation)button.Width=Math.Max(60,nav.ClientSize.Width-nav.Padding.Horizontal-SystemInformation.VerticalScrollBarWidth-button.Margin.Horizontal);};
-    for(int i=0;i<navigation.Length;i++){int index=i;Click(navigation[i],()=>{ShowPage(index);return Task.FromResult(0);});}}
+    for(int i=0;i<navigation.Count;i++){int index=i;Click(navigation[i],()=>{ShowPage(index);return Task.FromResult(0);});}}
   void Click(Button button,Func<Task>action){button.Click+=async(s,e)=>{try{await action();}catch(Exception error){if(!IsDisposed)ShowError("操作失败",error.Message);}};}
   /// <summary>
   /// Only one job runs at a time; a second call while busy returns without doing anything. A new
   /// token source is created for every job, and it is disposed in finally.
   /// </summary>
-  async Task Work(string title,Func<Task>action,bool need,bool record){if(busy)return;if(need&&connected.Length==0){MessageBox.Show(Localizer.Translate("请先连接电视"));return;}if(mainRemote!=null)mainRemote.Stop();busy=true;operation=new CancellationTokenSource();active=connected.Length==0?null:new TvDevice(connected,operation.Token);if(active!=null)active.Progress=ProgressLine;if(record)pages.Enabled=false;cancelButton.Enabled=true;progress.Style=ProgressBarStyle.Marquee;detail.Text=Localizer.Translate(title)+"…";
+  async Task Work(string title,Func<Task>action,bool need=true,bool record=true){if(busy)return;if(need&&connected.Length==0){MessageBox.Show(Localizer.Translate("请先连接电视"));return;}if(mainRemote!=null)mainRemote.Stop();busy=true;operation=new CancellationTokenSource();active=connected.Length==0?null:new TvDevice(connected,operation.Token);if(active!=null)active.Progress=ProgressLine;if(record)pages.Enabled=false;cancelButton.Enabled=true;progress.Style=ProgressBarStyle.Marquee;detail.Text=Localizer.Translate(title)+"…";
     try{try{running=action();await running;detail.Text=Localizer.Translate(title)+" · "+Localizer.Translate("完成");}catch(OperationCanceledException){detail.Text=Localizer.Translate("操作已取消");}catch(Exception error){detail.Text=Localizer.Translate("操作失败")+" · "+Localizer.Translate(error.Message);if(!closing)ShowError(title,error.Message);}}
     finally{running=null;busy=false;operation.Dispose();operation=null;if(!IsDisposed){pages.Enabled=true;cancelButton.Enabled=false;progress.Style=ProgressBarStyle.Blocks;progress.Value=0;UpdateStatus();}}}
   /// <summary>
@@ -62,6 +62,17 @@ accepting=false;discoveryState.Text=Localizer.Translate("搜索完成")+" · "+L
   /// On the file page every dropped path is uploaded. Elsewhere a drop is installed only when every
   /// file is an APK, with the extension checked case-insensitively.
   /// </summary>
+  void Status(string text){detail.Text=Localizer.Translate(text);Core.Log(text);}
+  /// <summary>
+  /// Runs one command on the active TV; the answer is trimmed unless trim is false.
+  /// </summary>
+  Task<string> Shell(string command){return Shell(command,true);}
+  async Task<string> Shell(string command,bool trim){var text=await active.Shell(command);return trim?text.Trim():text;}
+  static string Arg(string text){return Core.Shell(text);}
+  /// <summary>
+  /// Runs action on the UI thread and completes when the task it returns completes.
+  /// </summary>
+  Task BeginInvokeActionAsync(Func<Task>action){var done=new TaskCompletionSource<bool>();BeginInvoke(new Action(async()=>{try{await action();done.SetResult(true);}catch(Exception error){done.SetException(error);}}));return done.Task;}
   async void DropFile(object sender,DragEventArgs e){string[] paths=(string[])e.Data.GetData(DataFormats.FileDrop);if(sections[3].Visible)await Work("上传文件",()=>Upload(paths),true,true);else if(paths.All(x=>x.EndsWith(".apk",StringComparison.OrdinalIgnoreCase)))await Work("安装 APK",()=>InstallFiles(paths),false,true);else MessageBox.Show(Localizer.Translate("请在文件页拖入文件，或拖入 APK 安装"));}
  }
 }

@@ -42,7 +42,6 @@ dialog.Controls.Add(address);dialog.Controls.Add(label);dialog.Controls.Add(ok);
 }
 }
 private async Task PickInstall(){if(busy)return;var dialog=new OpenFileDialog{Filter="APK|*.apk;*.apks;*.xapk|"+Localizer.Translate("全部文件")+"|*.*"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;var target=ChooseInstallTarget();if(target==null)return;endpoint.Text=target;await InstallFiles(new[]{dialog.FileName});}
-private async Task InstallFiles(string[] paths){if(busy||paths==null||paths.Length==0)return;var files=paths.Where(x=>File.Exists(x)&&Regex.IsMatch(x,"(?i)\\.(apk|apks)$")).Distinct().ToArray();if(files.Length==0){ShowError("应用安装","请选择 .apk 或 .apks 文件");return;}try{var client=Core.Endpoint(endpoint.Text);await Run("安装应用","正在安装 "+files.Length+" 个文件",delegate(){for(int i=0;i<files.Length;i++){client.Install(files[i],delegate(long sent,long total){double fileProgress=total<=0?0:Math.Max(0,Math.Min(1,sent/(double)total));Progress(i,files.Length,"安装 "+files.Length+" 个文件 · 第 "+(i+1)+" 个 "+fileProgress.ToString("0%"));});}},true);}catch(Exception e){ShowError("应用安装",e.Message);return;}}
 private void RefreshDiscovery(){var selected=discovered.SelectedItem as LanDevice;discovered.BeginUpdate();discovered.Items.Clear();
 foreach(var device in lanResults.Values.OrderBy(x=>x.Host)){if(!LanDevice.IsSaved(device.Host,settings.Devices))discovered.Items.Add(device);}
 if(selected!=null&&discovered.Items.Contains(selected))discovered.SelectedItem=selected;discovered.EndUpdate();}
@@ -157,16 +156,16 @@ dock.Controls.Add(sessionLabel,0,2);
 cancelButton=Button(dock,"取消操作",delegate{if(operation!=null)operation.Cancel();return Task.FromResult(0);});
 dock.SetCellPosition(cancelButton,new TableLayoutPanelCellPosition(1,0));
 cancelButton.Enabled=false;
-var endSessionButton=Button(dock,"结束投屏",async delegate{if(operation!=null)operation.Cancel();Task active=running;try{await Playback.Stop(endpoint.Text,5000);}catch(Exception e){if(e.InnerException!=null&&e.InnerException.Message.Contains("回环"))ShowError("独立运行",Localizer.Translate("真机诊断需要通过 ADB 回环，UI 模拟器已阻止远程重启。"));else ShowMessage(Localizer.Translate("投屏已结束"));return;}var done=await Task.WhenAny(active??Task.FromResult(0),Task.Delay(3500));if(done!=active){cast.Dispose();cast=new DesktopCast();SetSession(Localizer.Translate("原画投屏"),Cast.Busy?Localizer.Translate("发送中"):Localizer.Translate("空闲"),false);ShowError(Localizer.Translate("投屏未完成"),Localizer.Translate("结束投屏命令已发送；接口长时间未返回，界面已重置。"));return;}await Work(Localizer.Translate("结束投屏"),Disconnect,false);SetSession(Localizer.Translate("原画投屏"),Localizer.Translate("空闲"),false);});
+var endSessionButton=Button(dock,"结束投屏",StopWork);
 dock.SetCellPosition(endSessionButton,new TableLayoutPanelCellPosition(1,1));
 dock.SetRowSpan(endSessionButton,2);
 layout.Controls.Add(dock,1,2);
 Native.Cue(endpoint.Handle,0x1703,Localizer.Translate("电视地址:连接端口"));Native.Cue(deviceName.Handle,0x1501,Localizer.Translate("设备名称"));Native.Cue(pairing.Handle,0x1501,Localizer.Translate("电视地址:配对端口"));Native.Cue(pairCode.Handle,0x1501,Localizer.Translate("六位配对码"));Native.Cue(filter.Handle,0x1501,Localizer.Translate("搜索应用名称或包名"));
-RefreshDevices();RefreshSources();timer.Interval=1000;timer.Tick+=Tick;if(!smoke)timer.Start();FormClosing+=CloseWindow;
+RefreshDevices();RefreshSources();timer.Interval=1000;timer.Tick+=TimerTick;if(!smoke)timer.Start();FormClosing+=WindowClosing;
 UiMetrics.ScaleForSystemDpi(this);Shown+=delegate{UiMetrics.FitWindow(this);};
 if(!smoke){SystemEvents.SessionSwitch+=SessionChanged;SystemEvents.PowerModeChanged+=PowerChanged;}
 AllowDrop=true;DragEnter+=delegate(object s,DragEventArgs e){if(!busy&&e.Data.GetDataPresent(DataFormats.FileDrop))e.Effect=DragDropEffects.Copy;};
-DragDrop+=async delegate(object s,DragEventArgs e){var paths=e.Data.GetData(DataFormats.FileDrop) as string[];if(paths==null)return;if(Regex.IsMatch(string.Join("\n",paths),"(?i)\\.(apk|apks)(\\s|$)"))await InstallFiles(paths.Where(x=>Regex.IsMatch(x,"(?i)\\.(apk|apks)$")).ToArray());else{if(catalog.Count==0)RefreshApps();foreach(string path in paths){switch(Media.Kind(path)){case MediaKind.Image:Browser(path,null);break;case MediaKind.Video:case MediaKind.Audio:Playback.Open(path);break;default:ShowError("媒体",Localizer.Translate("不支持的文件类型"));break;}}}};}
+DragDrop+=DropFile;}
 private Button Button(Control parent,string text,Func<Task> action){
 var b=new Button{Text=Localizer.Translate(text),Tag=text,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,MinimumSize=new Size(108,38),FlatStyle=FlatStyle.Flat,BackColor=Color.White,ForeColor=green,Margin=new Padding(4)};
 b.FlatAppearance.BorderColor=Color.FromArgb(208,223,217);parent.Controls.Add(b);
@@ -176,10 +175,6 @@ private void Note(FlowLayoutPanel p,string text,bool title=false){p.Controls.Add
 private void ShowPage(int index){for(int i=0;i<sections.Count;i++){sections[i].Visible=i==index;navigation[i].BackColor=i==index?Color.FromArgb(220,236,225):Color.White;}sections[index].BringToFront();}
 private void Need(){if(connected.Length==0)throw new IOException("请先连接电视");}
 private bool Confirm(string text){return MessageBox.Show(this,Localizer.Translate(text),Localizer.Brand,MessageBoxButtons.OKCancel,MessageBoxIcon.Information)==DialogResult.OK;}
-private async Task Work(string title,Func<Task> action,bool need=true,bool record=true){
-if(busy)return;busy=true;operation=new CancellationTokenSource();
-try{if(need)Need();Navigate("操作/"+title);if(need&&smoke)Cast.ForceBusyForTest(title,delegate{if(operation!=null)operation.Cancel();},connected);if(need)Session(title,title);await action();if(need&&record)ClearSession();Status(title+" 完成",false);}catch(OperationCanceledException){Status(title+" 已取消",false);}catch(Exception e){ShowError(title,e.Message);}
-finally{operation=null;busy=false;Tick(null,null);}}
 private void ProgressLine(string line){if(IsDisposed||!IsHandleCreated)return;BeginInvoke((Action)delegate(){if(IsDisposed)return;
 detail.Text=Localizer.Translate(line);
 var m=Regex.Match(line,@"(\d{1,3})%");

@@ -195,6 +195,27 @@ namespace Seltaro {
             catch (InvalidOperationException) { }
         }
         public void Finish() { ended = true; watch.Stop(); Remote.Stop(); Close(); }
+        static int shown;
+        System.Threading.SynchronizationContext ui;
+        public static bool IsRunning { get { return shown > 0; } }
+        /// <summary>
+        /// Shows the window of a running mirror process; the process's exit finishes the window,
+        /// and close ends the process when the window goes first.
+        /// </summary>
+        public static ScreenWindow Show(string address, int processId, Action close) {
+            var process = Process.GetProcessById(processId);
+            ScreenWindow window = null;
+            window = new ScreenWindow(process, address, failure => window.Say(failure.Message)) { ui = System.Threading.SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext() };
+            shown++;
+            window.Disposed += (s, e) => { shown--; try { if (!process.HasExited) close(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { } };
+            process.EnableRaisingEvents = true;
+            process.Exited += (s, e) => window.ui.Post(_ => { if (!window.IsDisposed) window.Finish(); }, null);
+            window.Show();
+            if (process.HasExited) window.Finish();
+            return window;
+        }
+        void Say(string text) { ui.Post(_ => MessageBox.Show(Localizer.Translate(text), Localizer.Brand, MessageBoxButtons.OK, MessageBoxIcon.Warning), null); }
+        public void ShowSaveFailure() { Say("录屏文件未能保存"); }
         protected override void Dispose(bool disposing) { if (disposing) watch.Dispose(); base.Dispose(disposing); }
     }
 }

@@ -19,6 +19,23 @@ public TvDevice(string address,CancellationToken token){Address=Core.Endpoint(ad
 /// </summary>
 public Task<string> Adb(params string[] args){return Core.Run(new[]{"-s",Address}.Concat(args).ToArray(),Token,Progress,null,new[]{"push","pull","install"}.Contains(args[0])?1800000:30000);}
 public Task<string> Shell(string command){return Adb("shell",command);}
+public Task<string> Shell(string command,CancellationToken token,int timeoutMs){return Core.Run(new[]{"-s",Address,"shell",command},token,Progress,null,timeoutMs);}
+/// <summary>
+/// The most bytes that Pull accepts; a larger file is refused rather than read.
+/// </summary>
+public static int ReceiveLimit=1024*1024;
+public static async Task<byte[]> Pull(string address,string remotePath,CancellationToken token){var buffer=new MemoryStream(new byte[ReceiveLimit],true);try{await Core.Run(new[]{"-s",Core.Endpoint(address),"exec-out","cat "+Core.Shell(remotePath)},token,null,buffer,1800000);}catch(NotSupportedException){throw new IOException("文件超过接收上限："+remotePath);}return buffer.ToArray().Take((int)buffer.Position).ToArray();}
+public static string AddressOf(string endpoint){return LanDevice.HostOf(Core.Endpoint(endpoint));}
+/// <summary>
+/// True while the TV's display is off, when overscan changes are left alone.
+/// </summary>
+public bool Blanked{get{return Regex.IsMatch(Shell("dumpsys power").GetAwaiter().GetResult(),"Display Power: state=OFF");}}
+public class TvProfile{public string Model;}
+TvProfile profile;
+/// <summary>
+/// Read from the TV on first use.
+/// </summary>
+public TvProfile Profile{get{if(profile==null)profile=new TvProfile{Model=Shell("getprop ro.product.model").GetAwaiter().GetResult().Trim()};return profile;}}
 public async Task<int> User(){var text=(await Shell("am get-current-user")).Trim();if(!Regex.IsMatch(text,"^\\d{1,5}$"))throw new IOException("无法识别电视当前用户");return int.Parse(text);}
 public async Task<List<string>> Packages(int user){return (await Shell("pm list packages -3 --user "+user)).Split('\n').Where(x=>x.StartsWith("package:")).Select(x=>Core.Package(x.Substring(8).Trim())).ToList();}
 /// <summary>

@@ -1,9 +1,29 @@
 using System;
+using System.Linq;
 
 namespace Seltaro {
 
 class AppItem {
-  public string Package, Name, Version = "", Icon = ""; public bool Enabled;
+  public string Package, Name, Version = "", Icon = "", Path = ""; public bool Enabled;
+}
+static class Res {
+  // The last group of the first match, or "" when nothing matches.
+  public static string Match(string text, string pattern) {
+    var m=System.Text.RegularExpressions.Regex.Match(text ?? "", pattern);
+    return m.Success ? m.Groups[m.Groups.Count-1].Value : "";
+  }
+}
+static class LauncherApp {
+  // Reads "level", "scale" and "status" of dumpsys battery; a TV without a battery says so.
+  public static string BatteryText(string dump) {
+    if(Res.Match(dump, @"(?m)^\s*present:\s*(\w+)")!="true") return Localizer.Translate("无电池（外接电源）");
+    int level, scale;
+    if(!int.TryParse(Res.Match(dump, @"(?m)^\s*level:\s*(\d+)"), out level)) return Localizer.Translate("电量未知");
+    if(!int.TryParse(Res.Match(dump, @"(?m)^\s*scale:\s*(\d+)"), out scale) || scale<=0) scale=100;
+    // Status 2 is charging and 5 is full, as BatteryManager numbers them.
+    string status=Res.Match(dump, @"(?m)^\s*status:\s*(\d+)");
+    return Localizer.Translate("电量")+" "+(level*100/scale)+"%"+(status=="2"?" · "+Localizer.Translate("充电中"):status=="5"?" · "+Localizer.Translate("已充满"):"");
+  }
 }
 // When com.metv.tv is the resumed activity, the channel up/down keys are sent as D-pad up/down instead.
 // Pure mapping, separated for testing. Returns the keycode to inject.
@@ -35,6 +55,11 @@ internal static class TvRemote {
          !item.StartsWith("android/")) return item;
     }
     return "";
+  }
+  // The enabled input methods, one component each, joined for display.
+  public static async System.Threading.Tasks.Task<string> Ime(Func<string, System.Threading.Tasks.Task<string>> shell) {
+    var list=(await shell("ime list -s")).Split('\n').Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();
+    return list.Length==0 ? Localizer.Translate("无") : string.Join(", ", list);
   }
   // Start the TV assistant without sending the computer microphone: try each assist action that resolves to an
   // activity, else press the assistant key when a voice interaction service is set.
