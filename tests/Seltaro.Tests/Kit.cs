@@ -68,7 +68,7 @@ namespace Seltaro.Tests
         public static MainWindow Window()
         {
             Seen.Clear(); Files.Clear(); Answer = DialogResult.OK;
-            var w = new MainWindow(true, null); w.Show(); Application.DoEvents();
+            var w = new MainWindow(true, "zh-CN"); w.Show(); Application.DoEvents();
             if (answering == null) { answering = new System.Windows.Forms.Timer { Interval = 100 }; answering.Tick += delegate { AnswerDialogs(); }; answering.Start(); }
             return w;
         }
@@ -92,7 +92,7 @@ namespace Seltaro.Tests
         public static void Pump(Func<bool> done, int seconds = 60)
         {
             var until = DateTime.Now.AddSeconds(seconds);
-            while (!done()) { if (DateTime.Now > until) throw new TimeoutException(); Application.DoEvents(); Thread.Sleep(10); }
+            while (!done()) { if (DateTime.Now > until) throw new TimeoutException(string.Join(" | ", Seen)); Application.DoEvents(); Thread.Sleep(10); }
         }
         /// <summary>Clicks the button whose untranslated text is tag, then waits until the job ends.</summary>
         public static void Click(MainWindow w, string tag)
