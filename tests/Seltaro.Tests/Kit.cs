@@ -55,10 +55,10 @@ namespace Seltaro.Tests
         public static void SetField(object o, string name, object value) { o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value); }
         public static object Call(object o, string name, params object[] args)
         {
-            var m = o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).First(x => x.Name == name && x.GetParameters().Length == args.Length && x.GetParameters().Select(p => p.ParameterType).SequenceEqual(args.Select(a => a.GetType()), new Fits()));
+            var m = o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).First(x => x.Name == name && x.GetParameters().Length == args.Length && x.GetParameters().Select(p => p.ParameterType).SequenceEqual(args.Select(a => a?.GetType()), new Fits()));
             return m.Invoke(o, args);
         }
-        class Fits : IEqualityComparer<Type> { public bool Equals(Type p, Type a) { return p.IsAssignableFrom(a); } public int GetHashCode(Type t) { return 0; } }
+        class Fits : IEqualityComparer<Type> { public bool Equals(Type p, Type a) { return a == null || p.IsAssignableFrom(a); } public int GetHashCode(Type t) { return 0; } }
 
         /// <summary>Texts of the dialogs shown so far; file dialogs take Files in turn, message boxes take Answer.</summary>
         public static List<string> Seen = new List<string>();
@@ -98,6 +98,8 @@ namespace Seltaro.Tests
         public static void Click(MainWindow w, string tag)
         {
             var b = Controls(w).OfType<Button>().First(x => (x.Tag as string) == tag);
+            var page = Field<List<FlowLayoutPanel>>(w, "sections").FindIndex(p => p.Contains(b));
+            if (page >= 0) { Call(w, "ShowPage", page); Application.DoEvents(); }
             b.PerformClick(); Pump(() => b.Enabled && !Field<bool>(w, "busy"));
         }
         /// <summary>Runs one of the window's private jobs through its Work, as its button does.</summary>
