@@ -20,6 +20,7 @@ namespace Seltaro.Tests
     static class Kit
     {
         public static string Tv;
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
         public static string Temp() { var d = Path.Combine(Path.GetTempPath(), "seltaro-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
         public static void NewTv(bool connect = true)
         {
