@@ -24,9 +24,8 @@ namespace Seltaro
         string port; TcpClient client; Stream net; Process video, sound; WasapiLoopbackCapture loopback;
         Thread capture, videoReader, audioReader;
         volatile bool running = true;
-        int width, height;
+        int width, height; Task ending;
         readonly object send = new object(), gate = new object();
-        Task ending;
         readonly Stopwatch clock = new Stopwatch();
         readonly ConcurrentQueue<long> stamps = new ConcurrentQueue<long>();
 
@@ -34,6 +33,7 @@ namespace Seltaro
         {
             await tv.EnsureReceiver();
             var cast = new DesktopCast { tv = tv, source = source, closed = closed };
+            await tv.Shell("am start -W -n com.seltaro.tvcast/.ReceiverActivity --es command cast --es language " + Core.Shell(Localizer.Language));
             cast.port = (await tv.Adb("forward", "tcp:0", "tcp:27183")).Trim();
             int local;
             if (!int.TryParse(cast.port, out local)) throw new IOException(cast.port);

@@ -105,7 +105,7 @@ namespace Seltaro {
    mirror=await ScreenRecorder.Start(active,ffmpeg,partial,m,partial==null||mirrorAudio.Checked,phase=>ProgressLine(Localizer.Translate(phase)),operation.Token);
    // The last space-separated word of the process arguments is handed to the window. Kill is the
    // window's close action.
-   var own=mirror; var window=ScreenWindow.Show(own.StartInfo.Arguments.Split(' ').Last(),mirror.Id,own.Kill); Status(Localizer.Translate("电视镜像已打开"));
+   var own=mirror; var window=screenWindow=ScreenWindow.Show(own.StartInfo.Arguments.Split(' ').Last(),mirror.Id,own.Kill); Status(Localizer.Translate("电视镜像已打开"));
    ObserveMirror(own,file,partial,window);
   }
   async Task ObserveMirror(Process own,string file,string partial,ScreenWindow window) {

@@ -61,7 +61,8 @@ namespace Seltaro
             var last = sizes[sizes.Count - 1];
             int width = int.Parse(last.Groups[1].Value), height = int.Parse(last.Groups[2].Value);
             if (width > maxSize) { height = (int)((long)height * maxSize / width); width = maxSize; }
-            width &= ~1; height &= ~1;
+            // Hardware encoders take sides in multiples of 8 most reliably.
+            width &= ~7; height &= ~7;
             if (audio) phase("电视声音需要电视系统支持，当前仅镜像画面");
             var args = new[] { "-hide_banner", "-loglevel", "error", "-use_wallclock_as_timestamps", "1", "-f", "h264", "-t", "180", "-i", "pipe:0" }.ToList();
             if (partialFile != null)
@@ -82,7 +83,9 @@ namespace Seltaro
                 try { await adb.StandardOutput.BaseStream.CopyToAsync(mirror.StandardInput.BaseStream); } catch (IOException) { } catch (ObjectDisposedException) { }
                 try { mirror.StandardInput.Close(); } catch (IOException) { }
             });
-            Task.Run(() => { mirror.WaitForExit(); try { if (!adb.HasExited) adb.Kill(); } catch (InvalidOperationException) { } });
+            mirror.EnableRaisingEvents = true;
+            mirror.Exited += (s, e) => { try { if (!adb.HasExited) adb.Kill(); } catch (InvalidOperationException) { } };
+            if (mirror.HasExited && !adb.HasExited) adb.Kill();
             return mirror;
         }
     }
