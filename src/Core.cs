@@ -61,7 +61,8 @@ namespace Seltaro
         /// </summary>
         public static Task<string> Execute(string exe, string[] args, CancellationToken token, Action<string> progress = null, Stream output = null, int timeoutMs = 30000)
         {
-            return Task.Run(() =>
+            // Each call waits on its own threads, so a few running programs cannot starve the pool.
+            return Long(() =>
             {
                 token.ThrowIfCancellationRequested();
                 var info = new ProcessStartInfo(exe, string.Join(" ", args.Select(Quote)))
@@ -82,8 +83,8 @@ namespace Seltaro
                             if (progress != null && line.Trim().Length > 0) progress(line.Trim());
                         }
                     };
-                    var error = Task.Run(() => lines(process.StandardError));
-                    var reading = output == null ? Task.Run(() => lines(process.StandardOutput)) : process.StandardOutput.BaseStream.CopyToAsync(output);
+                    var error = Long(() => lines(process.StandardError));
+                    var reading = output == null ? Long(() => lines(process.StandardOutput)) : Long(() => process.StandardOutput.BaseStream.CopyTo(output));
                     // A sink that refuses more bytes ends the program instead of leaving it blocked.
                     reading.ContinueWith(_ => Kill(process), TaskContinuationOptions.OnlyOnFaulted);
                     if (!process.WaitForExit(timeoutMs))
@@ -99,6 +100,9 @@ namespace Seltaro
                 }
             }, token);
         }
+
+        static Task<T> Long<T>(Func<T> body, CancellationToken token) { return Task.Factory.StartNew(body, token, TaskCreationOptions.LongRunning, TaskScheduler.Default); }
+        static Task Long(Action body) { return Task.Factory.StartNew(body, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default); }
 
         static void Kill(Process process)
         {
