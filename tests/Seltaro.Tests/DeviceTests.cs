@@ -19,6 +19,12 @@ namespace Seltaro.Tests
             Assert.Contains("127.0.0.1:5555", Kit.Field<Label>(w, "status").Text);
             Assert.Equal("127.0.0.1:5555", Kit.Field<ComboBox>(w, "devices").Items.Cast<Device>().Single().Address);
             Assert.Equal("127.0.0.1:5555", Settings.Load().Devices.Single().Address);
+            var devices = Kit.Field<ComboBox>(w, "devices");
+            devices.SelectedIndex = 0; Kit.Field<TextBox>(w, "deviceName").Text = " Living room ";
+            Kit.Click(w, "保存名称");
+            Assert.Equal("Living room · 127.0.0.1:5555", Settings.Load().Devices.Single().ToString());
+            devices.SelectedIndex = 0; Kit.Click(w, "移除记录");
+            Assert.Empty(Settings.Load().Devices);
             Kit.Field<ComboBox>(w, "endpoint").Text = "127.0.0.2:5555";
             Kit.Click(w, "连接");
             Assert.Contains("failed to connect", Kit.Seen.Last());

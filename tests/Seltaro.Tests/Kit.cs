@@ -95,10 +95,11 @@ namespace Seltaro.Tests
             var until = DateTime.Now.AddSeconds(seconds);
             while (!done()) { if (DateTime.Now > until) throw new TimeoutException(string.Join(" | ", Seen)); Application.DoEvents(); Thread.Sleep(10); }
         }
+        public static Button Button(MainWindow w, string tag) { return Controls(w).OfType<Button>().First(x => (x.Tag as string) == tag); }
         /// <summary>Clicks the button whose untranslated text is tag, then waits until the job ends.</summary>
         public static void Click(MainWindow w, string tag)
         {
-            var b = Controls(w).OfType<Button>().First(x => (x.Tag as string) == tag);
+            var b = Button(w, tag);
             var page = Field<List<FlowLayoutPanel>>(w, "sections").FindIndex(p => p.Contains(b));
             if (page >= 0) { Call(w, "ShowPage", page); Application.DoEvents(); }
             b.PerformClick(); Pump(() => b.Enabled && !Field<bool>(w, "busy"));

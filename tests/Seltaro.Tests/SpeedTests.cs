@@ -30,6 +30,13 @@ namespace Seltaro.Tests
                 Kit.Field<Settings>(w, "settings").SpeedEndpoint = "http://127.0.0.1:" + port;
                 Kit.Click(w, "开始测速");
                 Assert.Matches(@"^下载 [\d.]+ Mbps +上传 [\d.]+ Mbps\nHTTPS \d+ ms · 40\.0 MiB$", Kit.Field<System.Windows.Forms.Label>(w, "speedResult").Text);
+                var stall = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); stall.Start();
+                Kit.Field<Settings>(w, "settings").SpeedEndpoint = "http://127.0.0.1:" + ((IPEndPoint)stall.LocalEndpoint).Port;
+                var cancel = new System.Windows.Forms.Timer { Interval = 1500 };
+                cancel.Tick += delegate { cancel.Stop(); Kit.Button(w, "取消操作").PerformClick(); }; cancel.Start();
+                Kit.Click(w, "开始测速");
+                Assert.Equal("测速已取消或网络已改变，未生成完整结果", Kit.Field<System.Windows.Forms.Label>(w, "speedResult").Text);
+                stall.Stop();
                 w.Dispose();
             }
             finally { server.Kill(); }
