@@ -83,7 +83,8 @@ namespace Seltaro.Tests
             Kit.NewTv();
             var w = Kit.Window();
             Kit.SetField(w, "connected", "127.0.0.1:5555");
-            Kit.Job(w, "安装 APK", Kit.Method(w, "InstallFiles", (object)new[] { Kit.Apk("com.new.app", "New App") }), false);
+            Kit.Call(w, "DropFile", w, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Kit.Apk("com.new.app", "New App") }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+            Kit.Pump(() => Kit.Seen.Count > 0 && !Kit.Field<bool>(w, "busy"));
             Assert.Contains("com.new.app", Kit.Seen.Last());
             Assert.Equal("New App", Kit.Field<ListView>(w, "apps").Items[0].Text);
             Kit.Job(w, "安装 APK", Kit.Method(w, "InstallFiles", (object)new[] { Kit.Apk("com.future.app", "Future", minSdk: 33) }), false);
