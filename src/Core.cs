@@ -37,11 +37,13 @@ namespace Seltaro
         }
 
         /// <summary>
-        /// Every argument is quoted, so each reaches the program as one argument whatever it holds.
-        /// Backslashes are doubled only before a quote, as Windows splits a command line.
+        /// Plain words stay bare; any other argument is quoted, so each reaches the program as one
+        /// argument whatever it holds. Backslashes are doubled only before a quote, as Windows
+        /// splits a command line.
         /// </summary>
-        static string Quote(string argument)
+        public static string Quote(string argument)
         {
+            if (Regex.IsMatch(argument, "^[A-Za-z0-9_.:/=+,@%-]+$")) return argument;
             var text = new StringBuilder("\"");
             for (int i = 0; i < argument.Length; i++)
             {

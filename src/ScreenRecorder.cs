@@ -42,14 +42,6 @@ namespace Seltaro
     internal static class ScreenRecorder
     {
         /// <summary>
-        /// Plain words stay bare, so the last word of Arguments is the TV address itself.
-        /// </summary>
-        static string Quote(string word)
-        {
-            return Regex.IsMatch(word, "^[^\\s\"]+$") ? word : "\"" + Regex.Replace(Regex.Replace(word, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1") + "\"";
-        }
-
-        /// <summary>
         /// screenrecord's H.264 goes from adb into ffmpeg, which shows it in an SDL window and, for a
         /// recording, also copies it into partialFile; both end after 180 seconds.
         /// </summary>
@@ -74,9 +66,9 @@ namespace Seltaro
             args.AddRange(new[] { "-map", "0:v", "-pix_fmt", "yuv420p", "-enc_time_base:v", "-1", "-f", "sdl2", "-window_title", Localizer.Brand, tv.Address });
             token.ThrowIfCancellationRequested();
             phase("正在连接电视画面");
-            var mirror = Process.Start(new ProcessStartInfo(ffmpeg, string.Join(" ", args.Select(Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true });
+            var mirror = Process.Start(new ProcessStartInfo(ffmpeg, string.Join(" ", args.Select(Core.Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true });
             Process adb;
-            try { adb = Process.Start(new ProcessStartInfo(Core.Tool("adb.exe"), "-s " + tv.Address + " exec-out \"screenrecord --output-format=h264 --time-limit 180 --size " + width + "x" + height + " -\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }); }
+            try { adb = Process.Start(new ProcessStartInfo(Core.Tool("adb.exe"), string.Join(" ", new[] { "-s", tv.Address, "exec-out", "screenrecord --output-format=h264 --time-limit 180 --size " + width + "x" + height + " -" }.Select(Core.Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }); }
             catch { mirror.Kill(); throw; }
             Task.Run(async () =>
             {
