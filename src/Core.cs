@@ -14,6 +14,14 @@ namespace Seltaro
     /// </summary>
     internal static class Core
     {
+        static Core()
+        {
+            // Under Mono, removing the last NetworkAddressChanged handler (as the speed test does) closes the
+            // runtime's netlink socket while its I/O poller still holds it; the pipe of a later adb run that
+            // gets the same descriptor then fails. One handler for the process's life keeps it open.
+            if (Type.GetType("Mono.Runtime") != null) System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += delegate { };
+        }
+
         /// <summary>
         /// The program's data folder: settings, the log and the smoke test's verification files.
         /// </summary>
