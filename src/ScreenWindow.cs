@@ -209,7 +209,8 @@ namespace Seltaro {
             shown++;
             window.Disposed += (s, e) => { shown--; try { if (!process.HasExited) close(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { } };
             process.EnableRaisingEvents = true;
-            process.Exited += (s, e) => window.ui.Post(_ => { if (!window.IsDisposed) window.Finish(); }, null);
+            // Mono refuses Close while a modal box (such as the saved-recording message) is up, so the window is then disposed.
+            process.Exited += (s, e) => window.ui.Post(_ => { if (!window.IsDisposed) window.Finish(); if (!window.IsDisposed) window.Dispose(); }, null);
             window.Show();
             if (process.HasExited) window.Finish();
             return window;
