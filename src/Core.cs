@@ -75,7 +75,7 @@ namespace Seltaro
             return Long(() =>
             {
                 token.ThrowIfCancellationRequested();
-                var info = new ProcessStartInfo(exe, string.Join(" ", args.Select(Quote)))
+                var info = new ProcessStartInfo(exe, Arguments(args))
                 {
                     UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
                     StandardOutputEncoding = output == null ? Encoding.UTF8 : null, StandardErrorEncoding = Encoding.UTF8
@@ -114,7 +114,12 @@ namespace Seltaro
         static Task<T> Long<T>(Func<T> body, CancellationToken token) { return Task.Factory.StartNew(body, token, TaskCreationOptions.LongRunning, TaskScheduler.Default); }
         static Task Long(Action body) { return Task.Factory.StartNew(body, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default); }
 
-        static void Kill(Process process)
+        /// <summary>
+        /// The command line of args, each quoted by Quote.
+        /// </summary>
+        public static string Arguments(System.Collections.Generic.IEnumerable<string> args) { return string.Join(" ", args.Select(Quote)); }
+
+        public static void Kill(Process process)
         {
             try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
         }

@@ -200,7 +200,7 @@ namespace Seltaro
         static void Kill(Process process)
         {
             if (process == null) return;
-            try { if (!process.HasExited) process.Kill(); } catch { }
+            Core.Kill(process);
             process.Dispose();
         }
 

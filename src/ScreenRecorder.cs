@@ -66,9 +66,9 @@ namespace Seltaro
             args.AddRange(new[] { "-map", "0:v", "-pix_fmt", "yuv420p", "-enc_time_base:v", "-1", "-f", "sdl2", "-window_title", Localizer.Brand, tv.Address });
             token.ThrowIfCancellationRequested();
             phase("正在连接电视画面");
-            var mirror = Process.Start(new ProcessStartInfo(ffmpeg, string.Join(" ", args.Select(Core.Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true });
+            var mirror = Process.Start(new ProcessStartInfo(ffmpeg, Core.Arguments(args)) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true });
             Process adb;
-            try { adb = Process.Start(new ProcessStartInfo(Core.Tool("adb.exe"), string.Join(" ", new[] { "-s", tv.Address, "exec-out", "screenrecord --output-format=h264 --time-limit 180 --size " + width + "x" + height + " -" }.Select(Core.Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }); }
+            try { adb = Process.Start(new ProcessStartInfo(Core.Tool("adb.exe"), Core.Arguments(new[] { "-s", tv.Address, "exec-out", "screenrecord --output-format=h264 --time-limit 180 --size " + width + "x" + height + " -" })) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }); }
             catch { mirror.Kill(); throw; }
             Task.Run(async () =>
             {
@@ -76,8 +76,8 @@ namespace Seltaro
                 try { mirror.StandardInput.Close(); } catch (IOException) { }
             });
             mirror.EnableRaisingEvents = true;
-            mirror.Exited += (s, e) => { try { if (!adb.HasExited) adb.Kill(); } catch (InvalidOperationException) { } };
-            if (mirror.HasExited && !adb.HasExited) adb.Kill();
+            mirror.Exited += (s, e) => Core.Kill(adb);
+            if (mirror.HasExited) Core.Kill(adb);
             return mirror;
         }
     }
