@@ -65,7 +65,7 @@ namespace Seltaro.Tests
         public static List<string> Seen = new List<string>();
         public static Queue<string> Files = new Queue<string>();
         public static DialogResult Answer = DialogResult.OK;
-        static System.Windows.Forms.Timer answering;
+        [ThreadStatic] static System.Windows.Forms.Timer answering; // a Mono timer ticks only on the thread that made it
         public static MainWindow Window()
         {
             Seen.Clear(); Files.Clear(); Answer = DialogResult.OK;
@@ -80,7 +80,7 @@ namespace Seltaro.Tests
                 if (!f.Modal || !f.Visible) continue;
                 var all = Controls(f).ToList();
                 if (f.GetType().Name == "MessageBoxForm") { Seen.Add(Field<string>(f, "msgbox_text")); f.DialogResult = Answer; }
-                else if (f.GetType().Name == "DialogForm" && Files.Count > 0)
+                else if (f.GetType().Name == "DialogForm" && Files.Count > 0 && Settled(f))
                 {
                     all.OfType<ComboBox>().First(x => x.DropDownStyle == ComboBoxStyle.DropDown && x.GetType() == typeof(ComboBox)).Text = Files.Dequeue();
                     all.OfType<Button>().First(x => x.Text == "Open" || x.Text == "Save").PerformClick();
@@ -88,6 +88,9 @@ namespace Seltaro.Tests
                 else if (all.OfType<TextBox>().Any()) { Seen.Add(all.OfType<TextBox>().First().Text); f.Close(); }
             }
         }
+        /// <summary>Mono's file dialog makes thumbnails of the folder's images on a thread that deadlocks with a close before it is done.</summary>
+        static bool Settled(Form dialog) { if (dialog != shown) { shown = dialog; shownAt = DateTime.Now; } return DateTime.Now - shownAt > TimeSpan.FromSeconds(1); }
+        static Form shown; static DateTime shownAt;
         static IEnumerable<Control> Controls(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (var x in Controls(k)) yield return x; } }
 
         public static void Pump(Func<bool> done, int seconds = 60)
