@@ -194,7 +194,8 @@ namespace Seltaro {
             }
             catch (InvalidOperationException) { }
         }
-        public void Finish() { ended = true; watch.Stop(); Remote.Stop(); Close(); }
+        // Mono refuses Close while a modal box (such as the saved-recording message) is up, so the window is then disposed.
+        public void Finish() { ended = true; watch.Stop(); Remote.Stop(); Close(); if (!IsDisposed) Dispose(); }
         static int shown;
         System.Threading.SynchronizationContext ui;
         public static bool IsRunning { get { return shown > 0; } }
@@ -209,8 +210,7 @@ namespace Seltaro {
             shown++;
             window.Disposed += (s, e) => { shown--; try { if (!process.HasExited) close(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { } };
             process.EnableRaisingEvents = true;
-            // Mono refuses Close while a modal box (such as the saved-recording message) is up, so the window is then disposed.
-            process.Exited += (s, e) => window.ui.Post(_ => { if (!window.IsDisposed) window.Finish(); if (!window.IsDisposed) window.Dispose(); }, null);
+            process.Exited += (s, e) => window.ui.Post(_ => { if (!window.IsDisposed) window.Finish(); }, null);
             window.Show();
             if (process.HasExited) window.Finish();
             return window;

@@ -75,11 +75,13 @@ namespace Seltaro.Tests
         [Fact]
         public void MirrorWindowClosesWhenItsProcessEndsUnderAMessageBox()
         {
+            Kit.NewTv(false);
+            var owner = Kit.Window();
+            Kit.Answer = DialogResult.None;
             var tool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sleep", "1") { UseShellExecute = false });
-            var owner = new Form(); owner.Show();
             ScreenWindow.Show("127.0.0.1:5555", tool.Id, tool.Kill);
             var answer = new Timer { Interval = 2500 };
-            answer.Tick += delegate { answer.Stop(); foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) box.DialogResult = DialogResult.OK; };
+            answer.Tick += delegate { answer.Stop(); Kit.Answer = DialogResult.OK; };
             answer.Start();
             MessageBox.Show(owner, "录屏已保存到");
             Kit.Pump(() => !ScreenWindow.IsRunning, 5);
