@@ -140,9 +140,9 @@ namespace Seltaro
                 // Losing capture, for example to a dialog, ends the hold even without MouseUp.
                 b.MouseCaptureChanged += (s, e) => { if (!b.Capture) StopRepeat(); };
             }
-            // Arrows and Escape would otherwise move focus or close the form before KeyDown sees
-            // them.
-            b.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Escape) e.IsInputKey = true; };
+            // Arrows, Return and Escape would otherwise move focus, click the button or close the
+            // form before KeyDown sees them.
+            b.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Return || e.KeyCode == Keys.Escape) e.IsInputKey = true; };
             b.KeyDown += async (s, e) =>
             {
                 // Arrow, Return and Escape keys send remote codes whichever button has focus;

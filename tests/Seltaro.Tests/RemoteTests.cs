@@ -28,6 +28,9 @@ namespace Seltaro.Tests
             Key(pad, 4).PerformClick(); Application.DoEvents(); System.Threading.Thread.Sleep(500); Application.DoEvents();
             Assert.Equal("3\n12\n", Kit.State("keys.log"));
             Kit.SetField(w, "busy", false);
+            var ok = Key(pad, 7); ok.Focus(); var enter = Message.Create(ok.Handle, 0x100, (System.IntPtr)Keys.Return, System.IntPtr.Zero);
+            if (ok.PreProcessControlMessage(ref enter) != PreProcessControlState.MessageProcessed) typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ok, new object[] { enter });
+            Kit.Pump(() => Kit.State("keys.log") != "3\n12\n", 10); Kit.Pump(() => !Kit.Field<bool>(pad, "sending")); Assert.Equal("3\n12\n23\n", Kit.State("keys.log"));
             w.Dispose();
         }
 
