@@ -186,7 +186,7 @@ namespace Seltaro
             if (audioReader != null) audioReader.Join(5000);
             try { Send(5, 0, 0, new byte[0]); } catch (Exception failure) { if (error == null) error = failure; }
             Cleanup();
-            closed(error);
+            closed(error ?? new OperationCanceledException());
         }
 
         void Cleanup()

@@ -103,6 +103,7 @@ namespace Seltaro {
    string ffmpeg=await MirrorTools.FindFfmpeg(progress:ProgressLine,cancel:operation.Token);
    // Audio is always asked for on a plain mirror; for a recording it follows the checkbox.
    mirror=await ScreenRecorder.Start(active,ffmpeg,partial,m,partial==null||mirrorAudio.Checked,phase=>ProgressLine(Localizer.Translate(phase)),operation.Token);
+   mirrorStarted=DateTime.Now; mirrorFile=file??"";
    // The last space-separated word of the process arguments is handed to the window. Kill is the
    // window's close action.
    var own=mirror; var window=screenWindow=ScreenWindow.Show(own.StartInfo.Arguments.Split(' ').Last(),mirror.Id,own.Kill); Status(Localizer.Translate("电视镜像已打开"));
@@ -112,7 +113,8 @@ namespace Seltaro {
    await Task.Run(()=>{ try{ own.WaitForExit(); } catch(InvalidOperationException){} });
    // Only a non-zero exit from a process that is not app_process counts as an ffmpeg failure. The
    // app_process path never reports it this way.
-   bool ffmpegFailed=!own.StartInfo.FileName.EndsWith("app_process",StringComparison.OrdinalIgnoreCase)&&own.HasExited&&own.ExitCode!=0;
+   // Nor does a stop that was asked for: ffmpeg exits non-zero when its window is closed or signalled.
+   bool ffmpegFailed=!own.StartInfo.FileName.EndsWith("app_process",StringComparison.OrdinalIgnoreCase)&&own.HasExited&&own.ExitCode!=0&&!window.StopRequested;
    // A recording counts as saved only if the process exited, no ffmpeg failure was found, and the
    // .part file is larger than 4096 bytes. A smaller file is thrown away below.
    bool saved=file!=null&&own.HasExited&&!ffmpegFailed&&File.Exists(partial)&&new FileInfo(partial).Length>4096;
@@ -133,6 +135,7 @@ namespace Seltaro {
    // Takes the recorder out of mirror before waiting, so the exit watcher's mirror==own check
    // fails and it cannot clear a later session. It gets up to 5 seconds to exit before Kill. Any
    // error is swallowed so casting still stops.
+   if(screenWindow!=null&&!screenWindow.IsDisposed) screenWindow.RequestStop();
    mirror=null; if(recorder!=null) { try{ await Task.Run(()=>{ if(!recorder.WaitForExit(5000)) recorder.Kill(); }); } catch(Exception) {} }
    if(cast!=null) { await cast.Stop();cast=null; }
    Status(Localizer.Translate("电脑投屏已结束"));

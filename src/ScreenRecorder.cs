@@ -14,12 +14,12 @@ namespace Seltaro
     internal static class ErrorText
     {
         /// <summary>
-        /// Null means nothing went wrong: the cast ended normally (at open the caller's next status
-        /// replaces this text at once).
+        /// Null means nothing went wrong, so the cast runs; a cancel is its normal end.
         /// </summary>
         public static string Connection(Exception error)
         {
-            if (error == null) return "电脑投屏已结束";
+            if (error == null) return "电脑投屏已开始";
+            if (error is OperationCanceledException) return "电脑投屏已结束";
             if (error is SocketException || error is EndOfStreamException || error.InnerException is SocketException || error is ObjectDisposedException) return "与电视接收端的连接已断开";
             return error.Message;
         }
@@ -70,11 +70,12 @@ namespace Seltaro
             Process adb;
             try { adb = Process.Start(new ProcessStartInfo(Core.Tool("adb.exe"), Core.Arguments(new[] { "-s", tv.Address, "exec-out", "screenrecord --output-format=h264 --time-limit 180 --size " + width + "x" + height + " -" })) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }); }
             catch { mirror.Kill(); throw; }
-            Task.Run(async () =>
+            // The copy waits on its own thread, so it cannot starve the pool that the exit watchers use.
+            new Thread(() =>
             {
-                try { await adb.StandardOutput.BaseStream.CopyToAsync(mirror.StandardInput.BaseStream); } catch (IOException) { } catch (ObjectDisposedException) { }
+                try { adb.StandardOutput.BaseStream.CopyTo(mirror.StandardInput.BaseStream); } catch (IOException) { } catch (ObjectDisposedException) { }
                 try { mirror.StandardInput.Close(); } catch (IOException) { }
-            });
+            }) { IsBackground = true }.Start();
             mirror.EnableRaisingEvents = true;
             mirror.Exited += (s, e) => Core.Kill(adb);
             if (mirror.HasExited) Core.Kill(adb);

@@ -179,6 +179,7 @@ namespace Seltaro {
         void ResizeChild() {
             if (child != IntPtr.Zero) MoveWindow(child, 0, 0, Math.Max(1, Viewport.Width), Math.Max(1, Viewport.Height), true);
         }
+        public bool StopRequested { get { return stopRequested; } }
         public void RequestStop() {
             Remote.Stop();
             // Only the first request is sent; repeated clicks or close attempts do nothing more.

@@ -29,7 +29,7 @@ public static string AddressOf(string endpoint){return LanDevice.HostOf(Core.End
 /// <summary>
 /// True while the TV's display is off, when overscan changes are left alone.
 /// </summary>
-public bool Blanked{get{return Regex.IsMatch(Shell("dumpsys power").GetAwaiter().GetResult(),"Display Power: state=OFF");}}
+public bool Blanked{get{return Regex.IsMatch(Core.Run(new[]{"-s",Address,"shell","dumpsys power"},Token).GetAwaiter().GetResult(),"Display Power: state=OFF");}}
 public class TvProfile{public string Model;}
 TvProfile profile;
 /// <summary>

@@ -17,6 +17,7 @@ namespace Seltaro.Tests
             Kit.SetField(w, "connected", "127.0.0.1:5555");
             Kit.Click(w, "开始电脑投屏");
             Kit.Pump(() => Kit.Field<DesktopCast>(w, "cast").Frames >= 5);
+            Assert.Equal("电脑投屏已开始", Kit.Field<Label>(w, "detail").Text);
             Assert.Contains("0,0,0,80", Kit.State("tv.json").Replace(" ", ""));
             Kit.Click(w, "开始电脑投屏");
             Assert.Contains("请先结束现有投屏", Kit.Seen.Last());
@@ -48,10 +49,9 @@ namespace Seltaro.Tests
         }
 
         [Fact]
-        public void ScreenshotAndRecordingLandInTheSaveFolder()
+        public void ScreenshotAndRecordingEndedByTheDockLandInTheSaveFolder()
         {
             Kit.NewTv();
-            File.WriteAllText(Path.Combine(Kit.Tv, "tv.json"), Kit.State("tv.json").TrimEnd().TrimEnd('}') + ", \"screenrecord_limit\": 5}");
             var w = Kit.Window();
             Kit.SetField(w, "connected", "127.0.0.1:5555");
             var folder = Kit.Field<Settings>(w, "settings").SaveFolder = Path.Combine(Kit.Temp(), "saved");
@@ -64,7 +64,10 @@ namespace Seltaro.Tests
             var settled = DateTime.Now.AddSeconds(1); Kit.Pump(() => DateTime.Now > settled);
             window.Remote.Controls[0].Controls.OfType<Button>().Single(x => (int)x.Tag == 3).PerformClick();
             Kit.Pump(() => Kit.State("keys.log") == "3\n");
-            Kit.Pump(() => Kit.Seen.Any(x => x.Contains("录屏已保存到")));
+            Kit.Call(w, "TimerTick", null, EventArgs.Empty);
+            Assert.Matches("^电视镜像 · 00:0\\d · 正在录屏$", Kit.Field<Label>(w, "sessionLabel").Text);
+            Kit.Click(w, "结束投屏");
+            Kit.Pump(() => Kit.Seen.Any(x => x.Contains("录屏已保存到")), 15);
             var video = Directory.GetFiles(folder, "*.mp4").Single();
             Assert.Contains("h264", Kit.Run("ffprobe", "-v error -show_entries stream=codec_name " + video));
             Assert.Empty(Directory.GetFiles(folder, "*.part"));
