@@ -33,6 +33,7 @@ namespace Seltaro
         [StructLayout(LayoutKind.Sequential)] public struct Rect { public int Left, Top, Right, Bottom; }
         [DllImport("user32.dll")] public static extern bool GetWindowRect(IntPtr hwnd, out Rect rect);
         [DllImport("user32.dll")] public static extern bool PrintWindow(IntPtr hwnd, IntPtr dc, uint flags);
+        [DllImport("user32.dll")] public static extern bool DestroyIcon(IntPtr icon);
         public delegate bool EnumProc(IntPtr hwnd, IntPtr arg);
         public static void Cue(IntPtr hwnd, int message, string text) { SendCue(hwnd, message, (IntPtr)1, text); }
     }

@@ -69,7 +69,9 @@ namespace Seltaro
             using (var image = new Bitmap(64, 64))
             {
                 b.DrawToBitmap(image, new Rectangle(0, 0, 64, 64));
-                using (var icon = Icon.FromHandle(image.GetHicon())) using (var stream = File.Create(Path.Combine(folder, "seltaro.ico"))) icon.Save(stream);
+                var handle = image.GetHicon();
+                using (var icon = Icon.FromHandle(handle)) using (var stream = File.Create(Path.Combine(folder, "seltaro.ico"))) icon.Save(stream);
+                Native.DestroyIcon(handle);
             }
             for (int i = 0; i < sections.Count; i++)
             {

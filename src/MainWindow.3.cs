@@ -128,6 +128,8 @@ namespace Seltaro {
    // Runs on the UI thread. It clears mirror only if it still points at this process, so a newer
    // mirror started in the meantime is kept.
    BeginInvoke(new Action(()=>{ if(mirror==own) mirror=null; if(saved) MessageBox.Show(this,Localizer.Translate("录屏已保存到")+"\n"+file,"seltaro",MessageBoxButtons.OK,MessageBoxIcon.Information); if(ffmpegFailed) ShowError("电视镜像","当前 Windows 无法启动 ffmpeg，请改用 Windows 10/11 64 位系统。"); else Status(Localizer.Translate("电视镜像已关闭"));}));
+   // The overscan set for the mirror is reset as a cast's is, unless the screen is off.
+   if(!active.Blanked) await active.Shell("wm overscan 0,0,0,0");
   }
   async Task StopSessions() {
    if(settings.PendingMedia.Length>0) await StopMedia();

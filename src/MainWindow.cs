@@ -41,7 +41,7 @@ ok.Click+=delegate{try{Core.Endpoint(address.Text);dialog.DialogResult=DialogRes
 dialog.Controls.Add(address);dialog.Controls.Add(label);dialog.Controls.Add(ok);dialog.AcceptButton=ok;UiMetrics.ScaleForSystemDpi(dialog);dialog.Shown+=delegate{UiMetrics.FitWindow(dialog);};return dialog.ShowDialog(this)==DialogResult.OK?address.Text:null;
 }
 }
-private async Task PickInstall(){if(busy)return;var dialog=new OpenFileDialog{Filter="APK|*.apk;*.apks;*.xapk|"+Localizer.Translate("全部文件")+"|*.*"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;var target=ChooseInstallTarget();if(target==null)return;endpoint.Text=target;await InstallFiles(new[]{dialog.FileName});}
+private async Task PickInstall(){if(busy)return;var dialog=new OpenFileDialog{Filter="APK|*.apk|"+Localizer.Translate("全部文件")+"|*.*"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;var target=ChooseInstallTarget();if(target==null)return;endpoint.Text=target;await InstallFiles(new[]{dialog.FileName});}
 private void RefreshDiscovery(){var selected=discovered.SelectedItem as LanDevice;discovered.BeginUpdate();discovered.Items.Clear();
 foreach(var device in lanResults.Values.OrderBy(x=>x.Host)){if(!LanDevice.IsSaved(device.Host,settings.Devices))discovered.Items.Add(device);}
 if(selected!=null&&discovered.Items.Contains(selected))discovered.SelectedItem=selected;discovered.EndUpdate();}
@@ -124,7 +124,7 @@ foreach(Control item in head.Controls){if(!item.Visible)continue;
 if(y>=0&&item.Top!=y){rows.Add(row);row=new List<Control>();}
 row.Add(item);y=item.Top;}
 if(row.Count>0)rows.Add(row);
-int rowHeight=rows.Max(x=>x.Max(item=>item.Bottom))-rows.Min(x=>x.Min(item=>item.Top));
+int rowHeight=rows.Max(x=>x.Max(item=>item.Bottom)-x.Min(item=>item.Top));
 int needed=16+rows.Count*rowHeight+(rows.Count<2?0:10);
 head.MinimumSize=new Size(0,Math.Max(108,needed));
 layout.RowStyles[0].Height=Math.Max(108,needed);

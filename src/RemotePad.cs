@@ -146,12 +146,12 @@ namespace Seltaro
             b.KeyDown += async (s, e) =>
             {
                 // Arrow, Return and Escape keys send remote codes whichever button has focus;
-                // Space sends the focused button's own code.
+                // Space sends a repeating key's code; Click sends the other keys' codes on release.
                 int code = e.KeyCode == Keys.Up ? 19 : e.KeyCode == Keys.Down ? 20 :
                     e.KeyCode == Keys.Left ? 21 : e.KeyCode == Keys.Right ? 22 :
                     e.KeyCode == Keys.Return ? 23 : e.KeyCode == Keys.Escape ? 4 :
-                    e.KeyCode == Keys.Space ? (int)b.Tag : 0;
-                // 0 marks an unmapped key, and a focused toggle's Space gives -2, both ignored
+                    e.KeyCode == Keys.Space && repeat ? (int)b.Tag : 0;
+                // 0 marks an unmapped key, or Space on a key that does not repeat, and is ignored
                 // here.
                 if (code <= 0) return;
                 e.SuppressKeyPress = true;

@@ -13,6 +13,7 @@ int IsWindow(void *hwnd) { return 0; }
 int IsIconic(void *hwnd) { return 0; }
 int GetWindowRect(void *hwnd, void *rect) { return 0; }
 int PrintWindow(void *hwnd, void *dc, unsigned flags) { return 0; }
+int DestroyIcon(void *icon) { return 0; }
 unsigned GetWindowThreadProcessId(void *hwnd, unsigned *id) { if (id) *id = 0; return 0; }
 void *SetParent(void *child, void *parent) { return 0; }
 int GetWindowLong(void *hwnd, int index) { return 0; }

@@ -11,6 +11,12 @@ namespace Seltaro.Tests
     {
         static void Press(RemotePad pad, int code) { Application.DoEvents(); Key(pad, code).PerformClick(); Kit.Pump(() => !Kit.Field<bool>(pad, "sending")); }
         static Button Key(Control pad, int code) { return Walk(pad).OfType<Button>().First(b => (int)b.Tag == code); }
+        /// <summary>Hands a key message to the control the way the message loop does.</summary>
+        static void Deliver(Control c, int msg, Keys key)
+        {
+            var m = Message.Create(c.Handle, msg, (System.IntPtr)key, System.IntPtr.Zero);
+            if (msg != 0x100 || c.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed) typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c, new object[] { m });
+        }
         static IEnumerable<Control> Walk(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (var x in Walk(k)) yield return x; } }
 
         [Fact]
@@ -28,9 +34,11 @@ namespace Seltaro.Tests
             Key(pad, 4).PerformClick(); Application.DoEvents(); System.Threading.Thread.Sleep(500); Application.DoEvents();
             Assert.Equal("3\n12\n", Kit.State("keys.log"));
             Kit.SetField(w, "busy", false);
-            var ok = Key(pad, 7); ok.Focus(); var enter = Message.Create(ok.Handle, 0x100, (System.IntPtr)Keys.Return, System.IntPtr.Zero);
-            if (ok.PreProcessControlMessage(ref enter) != PreProcessControlState.MessageProcessed) typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ok, new object[] { enter });
+            var ok = Key(pad, 7); ok.Focus(); Deliver(ok, 0x100, Keys.Return);
             Kit.Pump(() => Kit.State("keys.log") != "3\n12\n", 10); Kit.Pump(() => !Kit.Field<bool>(pad, "sending")); Assert.Equal("3\n12\n23\n", Kit.State("keys.log"));
+            // Space held on a key that does not repeat sends its code once, on release.
+            var home = Key(pad, 3); home.Focus(); Deliver(home, 0x100, Keys.Space); Kit.Pump(() => !Kit.Field<bool>(pad, "sending")); Deliver(home, 0x101, Keys.Space);
+            Kit.Pump(() => Kit.State("keys.log") != "3\n12\n23\n", 10); Kit.Pump(() => !Kit.Field<bool>(pad, "sending")); Assert.Equal("3\n12\n23\n3\n", Kit.State("keys.log"));
             w.Dispose();
         }
 

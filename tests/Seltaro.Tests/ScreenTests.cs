@@ -66,11 +66,13 @@ namespace Seltaro.Tests
             Kit.Pump(() => Kit.State("keys.log") == "3\n");
             Kit.Call(w, "TimerTick", null, EventArgs.Empty);
             Assert.Matches("^电视镜像 · 00:0\\d · 正在录屏$", Kit.Field<Label>(w, "sessionLabel").Text);
+            Assert.Contains("0,0,0,80", Kit.State("tv.json").Replace(" ", ""));
             Kit.Click(w, "结束投屏");
             Kit.Pump(() => Kit.Seen.Any(x => x.Contains("录屏已保存到")), 15);
             var video = Directory.GetFiles(folder, "*.mp4").Single();
             Assert.Contains("h264", Kit.Run("ffprobe", "-v error -show_entries stream=codec_name " + video));
             Assert.Empty(Directory.GetFiles(folder, "*.part"));
+            Kit.Pump(() => Kit.State("tv.json").Replace(" ", "").Contains("0,0,0,0"), 10);
             Kit.Pump(() => !ScreenWindow.IsRunning);
             w.Dispose();
         }
