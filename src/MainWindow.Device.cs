@@ -80,7 +80,7 @@ namespace Seltaro {
     endpoint.Text="";discoveryState.Text=Localizer.Translate("配对成功，请搜索或填写连接端口后连接");
    }finally{pairCode.Clear();}
   }
-  private async Task Deploy(){deviceInfo.Text=await active.Shell("getprop ro.product.manufacturer; getprop ro.product.model; getprop ro.build.version.release; wm size; df -h /sdcard");}
+  private async Task ShowDeviceSummary(){deviceInfo.Text=await active.Shell("getprop ro.product.manufacturer; getprop ro.product.model; getprop ro.build.version.release; wm size; df -h /sdcard");}
   private async Task Sleep(){await active.Shell("input keyevent 223");}
   private async Task Wake(){await active.Shell("input keyevent 224");}
   private async Task PowerReboot(){if(Confirm("将重启当前电视，继续？"))await active.Adb("reboot");}

@@ -130,7 +130,7 @@ namespace Seltaro
                 string battery = await Shell("dumpsys battery");
                 deviceInfo.Text = Localizer.F("设备 {0} {1}{3}Android {2}{3}API {8}{3}ABI {9}{3}{4}{3}IP {5}{3}已启用输入法：{7}{3}{6}",
                     brand, model, android, Environment.NewLine, size,
-                    TvDevice.AddressOf(connected), LauncherApp.BatteryText(battery), await TvRemote.Ime(Shell),
+                    TvDevice.AddressOf(connected), TvInfo.BatteryText(battery), await TvRemote.Ime(Shell),
                     sdk, abi);
             }, true, true));
             Button(tools, "休眠", () => Work("休眠", Sleep, true, true));
@@ -191,9 +191,9 @@ namespace Seltaro
                             string text = await Shell("dumpsys package " + Arg(package));
                             // An empty label falls back to the package name below, so every row
                             // has a visible name.
-                            string label = Res.Match(text, "(?m)^\\s*application-label(?:-[^:]*)?:\\s*'([^']*)'");
-                            string path = Res.Match(text, "(?m)^\\s*path:\\s*(package:)?([^\\s]+\\.apk)\\s*$");
-                            string version = Res.Match(text, "versionName=([^\\s]+)");
+                            string label = Pattern.Match(text, "(?m)^\\s*application-label(?:-[^:]*)?:\\s*'([^']*)'");
+                            string path = Pattern.Match(text, "(?m)^\\s*path:\\s*(package:)?([^\\s]+\\.apk)\\s*$");
+                            string version = Pattern.Match(text, "versionName=([^\\s]+)");
                             // An app counts as disabled only when the "User 0:" section is
                             // followed by an enabled state of 2, 3 or 4; any other state, or none,
                             // shows it as enabled.

@@ -62,7 +62,7 @@ namespace Seltaro {
     // 1920.
     int maxWidth=active.Profile.Model.Contains("66S")?3840:1920;
     // The limit is 2L*1024*1024*1024 = 2 GiB, matching the 2 GB note shown to the user.
-    long payload=await Preflight.Image(file,2L*1024*1024*1024,maxWidth,1080,2);
+    long payload=await Preflight.Payload(file,2L*1024*1024*1024,maxWidth,1080,2);
     // The TV file name gets the first 10 hex characters of a new GUID, so sending the same file
     // twice does not collide.
     string remote="/sdcard/Android/data/com.seltaro.tvcast/files/"+Path.GetFileNameWithoutExtension(file)+"-"+Guid.NewGuid().ToString("N").Substring(0, 10)+Path.GetExtension(file);
@@ -89,7 +89,7 @@ namespace Seltaro {
    }
    Status(Localizer.Translate("电视接收页已结束"));
   }
-  async Task Screenshot() { ProgressLine(Localizer.Translate("正在截取电视画面")); var img=await BitmapUdpEndpoint.TenMinuteCapture(active,operation.Token); Directory.CreateDirectory(settings.SaveFolder); img.Save(Path.Combine(settings.SaveFolder,"seltaro-cast-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".png")); Status(Localizer.Translate("截图已保存到")+" "+settings.SaveFolder); }
+  async Task Screenshot() { ProgressLine(Localizer.Translate("正在截取电视画面")); var img=await TvScreenshot.Capture(active,operation.Token); Directory.CreateDirectory(settings.SaveFolder); img.Save(Path.Combine(settings.SaveFolder,"seltaro-cast-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".png")); Status(Localizer.Translate("截图已保存到")+" "+settings.SaveFolder); }
   async Task StartMirror(string file) {
    // A plain mirror is also refused while the mirror window is running. A recording (file set)
    // skips that window check.

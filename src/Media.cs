@@ -14,14 +14,14 @@ using System.Threading.Tasks;
 namespace Seltaro {
 internal static class Preflight {
     // Returns the file's byte count once it is a JPG, PNG or MP4 the TV can show: within maxBytes and
-    // the picture size, and an MP4 with at most n tracks (video and sound).
-    public static Task<long> Image(string file, long maxBytes, int maxWidth, int maxHeight, int n) {
+    // the picture size, and an MP4 with at most maxTracks tracks (video and sound).
+    public static Task<long> Payload(string file, long maxBytes, int maxWidth, int maxHeight, int maxTracks) {
         return Task.Run(() => {
             var ext = Path.GetExtension(file).ToLowerInvariant();
             if (!new[] { ".jpg", ".jpeg", ".png", ".mp4" }.Contains(ext)) throw new IOException("只支持 JPG、PNG 图片和 MP4 视频");
             long size = new FileInfo(file).Length;
             if (size == 0 || size > maxBytes) throw new IOException("文件为空或超过大小上限");
-            if (ext == ".mp4") Video(file, maxWidth, maxHeight, n);
+            if (ext == ".mp4") Video(file, maxWidth, maxHeight, maxTracks);
             else {
                 Size picture;
                 try { using (var stream = File.OpenRead(file)) using (var image = System.Drawing.Image.FromStream(stream, false, false)) picture = image.Size; }
@@ -32,7 +32,7 @@ internal static class Preflight {
         });
     }
 
-    static void Video(string file, int maxWidth, int maxHeight, int n) {
+    static void Video(string file, int maxWidth, int maxHeight, int maxTracks) {
         byte[] moov = null;
         using (var stream = File.OpenRead(file)) {
             var head = new byte[16];
@@ -51,7 +51,7 @@ internal static class Preflight {
         }
         var tracks = moov == null ? new List<Tuple<int, int>>() : Boxes(moov, 0, moov.Length, "trak").ToList();
         if (tracks.Count == 0) throw new IOException("无法读取 MP4 视频信息");
-        if (tracks.Count > n) throw new IOException("MP4 音视频轨道过多，请只保留一条视频和一条声音");
+        if (tracks.Count > maxTracks) throw new IOException("MP4 音视频轨道过多，请只保留一条视频和一条声音");
         foreach (var track in tracks)
             foreach (var tkhd in Boxes(moov, track.Item1, track.Item2, "tkhd")) {
                 // Width and height close the box, in 16.16 fixed point; a sound track has 0 × 0.
@@ -97,7 +97,7 @@ internal static class Upload {
     public static async Task<UploadResult> Checked(TvDevice tv, string local, string remote, bool checkPlayback, bool checkPayload, Action<string> progress, CancellationToken cancel) {
         Action<string> say = text => { if (progress != null) progress(text); };
         var device = new TvDevice(tv.Address, cancel) { Progress = tv.Progress };
-        if (checkPayload) { say("正在检查照片或视频"); await Preflight.Image(local, 2L * 1024 * 1024 * 1024, 3840, 2160, 2); }
+        if (checkPayload) { say("正在检查照片或视频"); await Preflight.Payload(local, 2L * 1024 * 1024 * 1024, 3840, 2160, 2); }
         if (checkPlayback) { say("正在准备电视接收端"); await device.EnsureReceiver(); }
         say("正在计算文件校验值");
         var result = new UploadResult { Id = Guid.NewGuid().ToString("D"), Size = new FileInfo(local).Length };
@@ -111,7 +111,7 @@ internal static class Upload {
             say("正在校验电视上的文件");
             var text = await device.Shell("wc -c < " + quoted + " && sha256sum " + quoted, cancel, 1800000);
             long size;
-            if (!long.TryParse(Res.Match(text, @"^\s*(\d+)"), out size) || size != result.Size || Res.Match(text, @"(?m)^([0-9a-fA-F]{64})\s").ToLowerInvariant() != result.Sha256)
+            if (!long.TryParse(Pattern.Match(text, @"^\s*(\d+)"), out size) || size != result.Size || Pattern.Match(text, @"(?m)^([0-9a-fA-F]{64})\s").ToLowerInvariant() != result.Sha256)
                 throw new IOException("电视上的文件校验失败");
         }, async () => { try { await new TvDevice(tv.Address, CancellationToken.None).Shell("rm -f " + quoted); } catch { } });
         say("文件校验通过");

@@ -83,9 +83,9 @@ namespace Seltaro
         }
     }
 
-    internal static class BitmapUdpEndpoint
+    internal static class TvScreenshot
     {
-        public static async Task<Bitmap> TenMinuteCapture(TvDevice tv, CancellationToken token)
+        public static async Task<Bitmap> Capture(TvDevice tv, CancellationToken token)
         {
             using (var png = new MemoryStream())
             {

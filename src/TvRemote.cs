@@ -6,22 +6,22 @@ namespace Seltaro {
 class AppItem {
   public string Package, Name, Version = "", Icon = "", Path = ""; public bool Enabled;
 }
-static class Res {
+static class Pattern {
   // The last group of the first match, or "" when nothing matches.
   public static string Match(string text, string pattern) {
     var m=System.Text.RegularExpressions.Regex.Match(text ?? "", pattern);
     return m.Success ? m.Groups[m.Groups.Count-1].Value : "";
   }
 }
-static class LauncherApp {
+static class TvInfo {
   // Reads "level", "scale" and "status" of dumpsys battery; a TV without a battery says so.
   public static string BatteryText(string dump) {
-    if(Res.Match(dump, @"(?m)^\s*present:\s*(\w+)")!="true") return Localizer.Translate("无电池（外接电源）");
+    if(Pattern.Match(dump, @"(?m)^\s*present:\s*(\w+)")!="true") return Localizer.Translate("无电池（外接电源）");
     int level, scale;
-    if(!int.TryParse(Res.Match(dump, @"(?m)^\s*level:\s*(\d+)"), out level)) return Localizer.Translate("电量未知");
-    if(!int.TryParse(Res.Match(dump, @"(?m)^\s*scale:\s*(\d+)"), out scale) || scale<=0) scale=100;
+    if(!int.TryParse(Pattern.Match(dump, @"(?m)^\s*level:\s*(\d+)"), out level)) return Localizer.Translate("电量未知");
+    if(!int.TryParse(Pattern.Match(dump, @"(?m)^\s*scale:\s*(\d+)"), out scale) || scale<=0) scale=100;
     // Status 2 is charging and 5 is full, as BatteryManager numbers them.
-    string status=Res.Match(dump, @"(?m)^\s*status:\s*(\d+)");
+    string status=Pattern.Match(dump, @"(?m)^\s*status:\s*(\d+)");
     return Localizer.Translate("电量")+" "+(level*100/scale)+"%"+(status=="2"?" · "+Localizer.Translate("充电中"):status=="5"?" · "+Localizer.Translate("已充满"):"");
   }
 }

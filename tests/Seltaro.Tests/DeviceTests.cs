@@ -71,8 +71,8 @@ namespace Seltaro.Tests
         public void BatteryAndInputMethodTextsReadTheDumps()
         {
             Localizer.Language = "zh-CN";
-            Assert.Equal("电量 42% · 充电中", LauncherApp.BatteryText("Current Battery Service state:\n  present: true\n  level: 84\n  scale: 200\n  status: 2\n"));
-            Assert.Equal("无电池（外接电源）", LauncherApp.BatteryText("  present: false\n  level: 100\n"));
+            Assert.Equal("电量 42% · 充电中", TvInfo.BatteryText("Current Battery Service state:\n  present: true\n  level: 84\n  scale: 200\n  status: 2\n"));
+            Assert.Equal("无电池（外接电源）", TvInfo.BatteryText("  present: false\n  level: 100\n"));
             Assert.Equal("a/.A, b/.B", TvRemote.Ime(c => System.Threading.Tasks.Task.FromResult(c == "ime list -s" ? "a/.A\r\nb/.B\n" : "")).Result);
         }
     }

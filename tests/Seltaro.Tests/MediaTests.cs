@@ -48,15 +48,15 @@ namespace Seltaro.Tests
         public void PreflightKeepsToTheSizeAndWidthLimits()
         {
             var full = Png(1920, 1080);
-            Assert.Equal(new FileInfo(full).Length, Preflight.Image(full, 1 << 30, 1920, 1080, 2).Result);
-            Assert.Throws<AggregateException>(() => Preflight.Image(Png(100, 100), 10, 1920, 1080, 2).Result);
-            Assert.Throws<AggregateException>(() => Preflight.Image(Png(100, 1081), 1 << 30, 1920, 1080, 2).Result);
+            Assert.Equal(new FileInfo(full).Length, Preflight.Payload(full, 1 << 30, 1920, 1080, 2).Result);
+            Assert.Throws<AggregateException>(() => Preflight.Payload(Png(100, 100), 10, 1920, 1080, 2).Result);
+            Assert.Throws<AggregateException>(() => Preflight.Payload(Png(100, 1081), 1 << 30, 1920, 1080, 2).Result);
             var gif = Path.ChangeExtension(Png(10, 10), ".gif"); File.WriteAllText(gif, "GIF89a");
-            Assert.Throws<AggregateException>(() => Preflight.Image(gif, 1 << 30, 1920, 1080, 2).Result);
+            Assert.Throws<AggregateException>(() => Preflight.Payload(gif, 1 << 30, 1920, 1080, 2).Result);
             var video = Path.Combine(Kit.Temp(), "clip.mp4");
             Kit.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=2560x1440:rate=5 -t 1 -c:v libx264 -pix_fmt yuv420p " + video);
-            Assert.Contains("分辨率超过", Assert.Throws<AggregateException>(() => Preflight.Image(video, 1 << 30, 1920, 1080, 2).Result).InnerException.Message);
-            Assert.True(Preflight.Image(video, 1 << 30, 3840, 2160, 2).Result > 0);
+            Assert.Contains("分辨率超过", Assert.Throws<AggregateException>(() => Preflight.Payload(video, 1 << 30, 1920, 1080, 2).Result).InnerException.Message);
+            Assert.True(Preflight.Payload(video, 1 << 30, 3840, 2160, 2).Result > 0);
         }
 
         [Fact]
