@@ -45,7 +45,7 @@ namespace Seltaro
             // reset its text.
             var value = endpoint.Text;
             devices.Items.Clear(); devices.Items.AddRange(settings.Devices.Cast<object>().ToArray());
-            endpoint.Items.Clear(); endpoint.Items.AddRange(settings.Devices.Select(x => (object)x.Address).ToArray());
+            endpoint.Items.Clear(); endpoint.Items.AddRange(settings.Devices.Select(x => x.Address).ToArray());
             endpoint.Text = value;
             RefreshDiscovery();
         }

@@ -52,7 +52,7 @@ namespace Seltaro {
    // Only a GUID in the "D" form (hyphenated) is accepted, so an id can never add path parts to
    // the record file name.
    if(!Guid.TryParseExact(id,"D",out parsed)) throw new IOException("无效投放记录");
-   return "/sdcard/Android/data/com.seltaro.tvcast/files/seltaro-cast-"+id+".media";
+   return MediaDir+"/seltaro-cast-"+id+".media";
   }
   async Task SendMedia() {
    RequireNoSession();
@@ -62,16 +62,16 @@ namespace Seltaro {
     // 1920.
     int maxWidth=active.Profile.Model.Contains("66S")?3840:1920;
     // The limit is 2L*1024*1024*1024 = 2 GiB, matching the 2 GB note shown to the user.
-    long payload=await Preflight.Payload(file,2L*1024*1024*1024,maxWidth,1080,2);
+    await Preflight.Payload(file,2L*1024*1024*1024,maxWidth,1080,2);
     // The TV file name gets the first 10 hex characters of a new GUID, so sending the same file
     // twice does not collide.
-    string remote="/sdcard/Android/data/com.seltaro.tvcast/files/"+Path.GetFileNameWithoutExtension(file)+"-"+Guid.NewGuid().ToString("N").Substring(0, 10)+Path.GetExtension(file);
+    string remote=MediaDir+"/"+Path.GetFileNameWithoutExtension(file)+"-"+Guid.NewGuid().ToString("N").Substring(0, 10)+Path.GetExtension(file);
     await active.EnsureReceiver();
     var result=await Seltaro.Upload.Checked(active,file,remote,checkPlayback:false,checkPayload:false,progress:ProgressLine,cancel:operation.Token);
     string order=new JavaScriptSerializer().Serialize(new Dictionary<string,object> {{"id",result.Id},{"size",result.Size},{"mib",result.Mib},{"sha256",result.Sha256}});
     // The JSON order record is written through a quoted heredoc, so the shell does not expand
     // anything inside it.
-    await active.Shell("mkdir -p /sdcard/Android/data/com.seltaro.tvcast/files && cat > "+Core.Shell(MediaFile(result.Id))+"<<'NATNTEOF'\n"+order+"\nNATNTEOF");
+    await active.Shell("mkdir -p "+MediaDir+" && cat > "+Core.Shell(MediaFile(result.Id))+"<<'NATNTEOF'\n"+order+"\nNATNTEOF");
     var launched=await LaunchMedia(result.Id,"play",Path.GetExtension(file).ToLowerInvariant()==".jpg"||Path.GetExtension(file).ToLowerInvariant()==".jpeg"?"image/jpeg":Path.GetExtension(file).ToLowerInvariant()==".png"?"image/png":"video/mp4");
     settings.PendingMedia=result.Id; settings.PendingEndpoint=connected; settings.Save(); Status(launched);
    }
@@ -176,10 +176,9 @@ namespace Seltaro {
     string expected=connected;
     string sdk=await active.Shell("getprop ro.build.version.sdk");
     int api; if(!int.TryParse(sdk.Trim(),out api)) throw new IOException("无法读取电视系统版本");
-    string abiline=await active.Shell("getprop ro.product.cpu.abilist");
-    string abi=abiline.Trim();
+    string abi=(await active.Shell("getprop ro.product.cpu.abilist")).Trim();
     // If abilist is empty, falls back to the single abi property.
-    if(abi.Length==0) { var single=await active.Shell("getprop ro.product.cpu.abi"); abi=single.Trim(); }
+    if(abi.Length==0) abi=(await active.Shell("getprop ro.product.cpu.abi")).Trim();
     ApkPreflight.Validate(info,abi,api);
     if(!Confirm(Localizer.Translate("安装到当前电视？")+"\n"+expected+"\n"+Path.GetFileName(paths[0])+"\n"+info.Label+" · "+info.Version+"\n"+info.Package)) return;
     if(connected!=expected) throw new IOException("设备已改变，请重新开始");

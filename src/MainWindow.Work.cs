@@ -13,16 +13,16 @@ namespace Seltaro {
   /// The machine's own addresses are excluded, and Distinct removes hosts shared by overlapping
   /// ranges.
   /// </summary>
-  async Task SearchLan(){lanResults.Clear();discovered.Items.Clear();var results=lanResults;var ranges=LanRange.Current();var ownAddresses=ranges.Select(x=>x.Local).ToList();var addresses=ranges.SelectMany(x=>x.Hosts()).Where(value=>!ownAddresses.Contains(value)).Distinct().ToList();int port=(int)discoveryPort.Value;discoveryState.Text=Localizer.Translate("正在搜索同一局域网")+" · "+addresses.Count+" IP · "+port;bool hasLimitedRange=ranges.Any(x=>x.Limited);if(hasLimitedRange)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("大网段仅扫描本机所在 /24");
+  async Task SearchLan(){lanResults.Clear();discovered.Items.Clear();var ranges=LanRange.Current();var ownAddresses=ranges.Select(x=>x.Local).ToList();var addresses=ranges.SelectMany(x=>x.Hosts()).Where(value=>!ownAddresses.Contains(value)).Distinct().ToList();int port=(int)discoveryPort.Value;discoveryState.Text=Localizer.Translate("正在搜索同一局域网")+" · "+addresses.Count+" IP · "+port;bool hasLimitedRange=ranges.Any(x=>x.Limited);if(hasLimitedRange)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("大网段仅扫描本机所在 /24");
 // accepting is cleared once the search ends or is cancelled, so late Progress callbacks queued on
 // the UI thread add nothing afterwards. Each find is merged into its host's LanDevice, so a host
 // found by both mDNS and the port scan is listed once.
-var interfaces=NetworkInterface.GetAllNetworkInterfaces().Where(item=>item.OperationalStatus==OperationalStatus.Up);var gateways=new HashSet<string>(interfaces.SelectMany(item=>item.GetIPProperties().GatewayAddresses).Select(item=>item.Address.ToString()));bool accepting=true;Action<DiscoveryItem>onFound=item=>{if(!accepting)return;lock(results){var host=LanDevice.HostOf(item.Address);LanDevice device;if(!results.TryGetValue(host,out device))results[host]=device=new LanDevice{Host=host,Gateway=gateways.Contains(host)};device.Merge(item);}RefreshDiscovery();};var found=new Progress<DiscoveryItem>(onFound);var count=new Progress<Tuple<int,int>>(value=>{progress.Style=ProgressBarStyle.Blocks;progress.Maximum=Math.Max(1,value.Item2);progress.Value=Math.Min(value.Item1,progress.Maximum);});
+var interfaces=NetworkInterface.GetAllNetworkInterfaces().Where(item=>item.OperationalStatus==OperationalStatus.Up);var gateways=new HashSet<string>(interfaces.SelectMany(item=>item.GetIPProperties().GatewayAddresses).Select(item=>item.Address.ToString()));bool accepting=true;Action<DiscoveryItem>onFound=item=>{if(!accepting)return;lock(lanResults){var host=LanDevice.HostOf(item.Address);LanDevice device;if(!lanResults.TryGetValue(host,out device))lanResults[host]=device=new LanDevice{Host=host,Gateway=gateways.Contains(host)};device.Merge(item);}RefreshDiscovery();};var found=new Progress<DiscoveryItem>(onFound);var count=new Progress<Tuple<int,int>>(value=>{progress.Style=ProgressBarStyle.Blocks;progress.Maximum=Math.Max(1,value.Item2);progress.Value=Math.Min(value.Item1,progress.Maximum);});
  // Task.Yield lets Progress reports already posted to the UI thread run before the final count is
  // written.
  var mdnsTask=SearchMdns(operation.Token,onFound);var scanTask=Discovery.ScanServices(addresses,port,operation.Token,item=>((IProgress<DiscoveryItem>)found).Report(item),(done,total)=>((IProgress<Tuple<int,int>>)count).Report(Tuple.Create(done,total)),null);try{await Task.WhenAll(mdnsTask,scanTask);await Task.Yield();}
 catch(OperationCanceledException){accepting=false;discoveryState.Text=Localizer.Translate("搜索已取消，保留已发现结果");throw;}
-accepting=false;discoveryState.Text=Localizer.Translate("搜索完成")+" · "+Localizer.Translate("候选设备")+" "+results.Count+(hasLimitedRange?" · "+Localizer.Translate("大网段仅扫描本机所在 /24"):"");if(addresses.Count==0)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("未检测到可扫描的 Wi-Fi 或有线网段");else if(results.Count==0)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("请检查电视调试开关、端口和路由器隔离");}
+accepting=false;discoveryState.Text=Localizer.Translate("搜索完成")+" · "+Localizer.Translate("候选设备")+" "+lanResults.Count+(hasLimitedRange?" · "+Localizer.Translate("大网段仅扫描本机所在 /24"):"");if(addresses.Count==0)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("未检测到可扫描的 Wi-Fi 或有线网段");else if(lanResults.Count==0)discoveryState.Text=discoveryState.Text+" · "+Localizer.Translate("请检查电视调试开关、端口和路由器隔离");}
   /// <summary>
   /// mDNS is queried three times, one second apart, with a 6-second limit per run. A failed run
   /// only updates the status, and the port scan keeps going; cancellation is rethrown so the search
@@ -58,10 +58,6 @@ accepting=false;discoveryState.Text=Localizer.Translate("搜索完成")+" · "+L
   /// sessions.
   /// </summary>
   async Task StopWork(){if(operation!=null)operation.Cancel();if(running!=null)try{await running;}catch{}await StopSessions();}
-  /// <summary>
-  /// On the file page every dropped path is uploaded. Elsewhere a drop is installed only when every
-  /// file is an APK, with the extension checked case-insensitively.
-  /// </summary>
   void Status(string text){detail.Text=Localizer.Translate(text);Core.Log(text);}
   /// <summary>
   /// Runs one command on the active TV; the answer is trimmed unless trim is false.
@@ -73,6 +69,10 @@ accepting=false;discoveryState.Text=Localizer.Translate("搜索完成")+" · "+L
   /// Runs action on the UI thread and completes when the task it returns completes.
   /// </summary>
   Task BeginInvokeActionAsync(Func<Task>action){var done=new TaskCompletionSource<bool>();BeginInvoke(new Action(async()=>{try{await action();done.SetResult(true);}catch(Exception error){done.SetException(error);}}));return done.Task;}
+  /// <summary>
+  /// On the file page every dropped path is uploaded. Elsewhere a drop is installed only when every
+  /// file is an APK, with the extension checked case-insensitively.
+  /// </summary>
   async void DropFile(object sender,DragEventArgs e){string[] paths=(string[])e.Data.GetData(DataFormats.FileDrop);if(sections[3].Visible)await Work("上传文件",()=>Upload(paths),true,true);else if(paths.All(x=>x.EndsWith(".apk",StringComparison.OrdinalIgnoreCase)))await Work("安装 APK",()=>InstallFiles(paths),false,true);else MessageBox.Show(Localizer.Translate("请在文件页拖入文件，或拖入 APK 安装"));}
  }
 }

@@ -34,7 +34,7 @@ using(Form dialog=new Form(){Text=Localizer.Translate("选择安装目标"),Size
 UiMetrics.ApplyLanguage(dialog);
 Label label=new Label(){Text=Localizer.Translate("电视地址:连接端口"),Dock=DockStyle.Top,Height=30};
 ComboBox address=new ComboBox(){Dock=DockStyle.Top,RightToLeft=RightToLeft.No};
-address.Items.AddRange(settings.Devices.Select(x=>(object)x.Address).ToArray());
+address.Items.AddRange(settings.Devices.Select(x=>x.Address).ToArray());
 if(address.Items.Count>0)address.SelectedIndex=0;
 Button ok=new Button{Text=Localizer.Translate("连接"),Dock=DockStyle.Bottom,Height=40};
 ok.Click+=delegate{try{Core.Endpoint(address.Text);dialog.DialogResult=DialogResult.OK;}catch(Exception ex){ShowError("连接",ex.Message);}};
@@ -107,7 +107,7 @@ endpoint.RightToLeft=RightToLeft.No;
 pairing.RightToLeft=RightToLeft.No;
 pairCode.RightToLeft=RightToLeft.No;
 remote.RightToLeft=RightToLeft.No;discovered.RightToLeft=RightToLeft.No;devices.RightToLeft=RightToLeft.No;
-endpoint.Width=285;endpoint.Items.AddRange(settings.Devices.Select(x=>(object)x.Address).ToArray());if(endpoint.Items.Count>0)endpoint.SelectedIndex=0;head.Controls.Add(endpoint);
+endpoint.Width=285;endpoint.Items.AddRange(settings.Devices.Select(x=>x.Address).ToArray());if(endpoint.Items.Count>0)endpoint.SelectedIndex=0;head.Controls.Add(endpoint);
 Button(head,"连接",delegate{return Work("连接",Connect,false);});Button(head,"断开",delegate{return Work("断开",Disconnect,false);});
 head.SetFlowBreak(head.Controls[head.Controls.Count-1],true);
 status.Text=Localizer.Translate("未连接 · 请填写电视地址和端口");
