@@ -84,7 +84,7 @@ namespace Seltaro {
     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
     var handler = new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = System.Net.DecompressionMethods.None };
     using (var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(65) }) {
-     var result = await new SpeedProbe(http, settings.SpeedEndpoint, SpeedProbe.DownloadBytes, SpeedProbe.UploadBytes).Run(operation.Token, ShowSpeedResult);
+     var result = await new SpeedProbe(http, settings.SpeedEndpoint).Run(operation.Token, ShowSpeedResult);
      speedResult.Text = Localizer.Translate("下载") + " " + result.Down.ToString("F1") + " Mbps    " + Localizer.Translate("上传") + " " + result.Up.ToString("F1") + " Mbps\nHTTPS " + result.Latency.ToString("F0") + " ms · " + (result.Bytes/1048576.0).ToString("F1") + " MiB";
     }
    } catch (OperationCanceledException) { speedResult.Text = Localizer.Translate("测速已取消或网络已改变，未生成完整结果"); throw; }
